@@ -1,0 +1,8 @@
+namespace MpcNe.Playback.Decoding;
+
+internal sealed class NoVideoStreamException : Exception
+{
+    public NoVideoStreamException(string message) : base(message)
+    {
+    }
+}
