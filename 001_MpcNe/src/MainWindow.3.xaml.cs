@@ -41,7 +41,7 @@ public partial class MainWindow : Window
             }
             pairChanged = false;
 
-            bool withinAvailabilityWait = UrlPlaybackRetryPolicy.IsWithinAvailabilityWait(pair.AvailableAt);
+            bool withinAvailabilityWait = UrlPlaybackRetryPolicy.IsWithinAvailabilityWait(pair.VideoPublishedAt);
             bool separateVideoUrl =
                 pair.AudioUrl != null &&
                 !string.Equals(pair.AudioUrl, pair.VideoUrl, StringComparison.Ordinal);
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
                     pair.VideoUrl,
                     pair.AudioUrl ?? pair.VideoUrl,
                     pair.Title,
-                    pair.Source,
+                    pair.Extractor,
                     url,
                     shouldRetryVideoOpen,
                     ex => UrlPlaybackRetryPolicy.IsHttp403(ex) && (withinAvailabilityWait || retryCount < 2),
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
 
             if (afterCatch == 1)
             {
-                var remaining = pair.AvailableAt!.Value - DateTimeOffset.UtcNow;
+                var remaining = pair.VideoPublishedAt!.Value - DateTimeOffset.UtcNow;
                 double remainingMs = remaining.TotalMilliseconds;
                 AsioDiagnosticLog.Line($"[DiagOpenUrl-Wait] 403 before available_at (remaining={remainingMs:F0}ms), " +
                                        $"reopening the same URL in {UrlPlaybackRetryPolicy.AvailabilityPollInterval.TotalMilliseconds:F0}ms for '{url}'");
@@ -260,13 +260,13 @@ public partial class MainWindow : Window
             return false;
         }
         _consecutiveUrlResolveFailures++;
-        if (_consecutiveUrlResolveFailures > ChapterBoundaryToleranceMs)
+        if (_consecutiveUrlResolveFailures > UrlPlaybackRetryPolicy.MaxConsecutiveResolveFailureSkips)
         {
-            AsioDiagnosticLog.Line($"[DiagOpenUrl] auto-skip limit reached ({ChapterBoundaryToleranceMs}), stopping");
+            AsioDiagnosticLog.Line($"[DiagOpenUrl] auto-skip limit reached ({UrlPlaybackRetryPolicy.MaxConsecutiveResolveFailureSkips}), stopping");
             _consecutiveUrlResolveFailures = 0;
             return false;
         }
-        AsioDiagnosticLog.Line($"[DiagOpenUrl] auto-skip {_consecutiveUrlResolveFailures}/{ChapterBoundaryToleranceMs}: '{failedEntry.FilePath}'");
+        AsioDiagnosticLog.Line($"[DiagOpenUrl] auto-skip {_consecutiveUrlResolveFailures}/{UrlPlaybackRetryPolicy.MaxConsecutiveResolveFailureSkips}: '{failedEntry.FilePath}'");
         Dispatcher.BeginInvoke(new Action(() =>
         {
             if (ReferenceEquals(_playlistViewModel.CurrentEntry, failedEntry))

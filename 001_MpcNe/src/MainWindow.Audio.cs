@@ -59,12 +59,12 @@ public partial class MainWindow
         string defaultLabel = LocalizationService.L("Menu_Output_WasapiDefault");
         AddOutputMenuItem(
             OutputWasapiSharedMenu,
-            new OutputSelection(OutputKind.WasapiShared, deviceId: null, defaultLabel));
+            new OutputSelection(OutputKind.WasapiShared, Id: null, defaultLabel));
         OutputWasapiSharedMenu.Items.Add(new System.Windows.Controls.Separator());
 
         AddOutputMenuItem(
             OutputWasapiExclusiveMenu,
-            new OutputSelection(OutputKind.WasapiExclusive, deviceId: null, defaultLabel));
+            new OutputSelection(OutputKind.WasapiExclusive, Id: null, defaultLabel));
         OutputWasapiExclusiveMenu.Items.Add(new System.Windows.Controls.Separator());
 
         try
@@ -436,8 +436,8 @@ public partial class MainWindow
 
         var sharedDefaultSelection = new OutputSelection(
             OutputKind.WasapiShared,
-            deviceId: null,
-            displayName: LocalizationService.L("Menu_Output_WasapiDefault"));
+            Id: null,
+            DisplayName: LocalizationService.L("Menu_Output_WasapiDefault"));
 
         var fallbackItem = FindMenuItemForSelection(sharedDefaultSelection)
             ?? throw new InvalidOperationException("WASAPI shared menu missing default item.");

@@ -144,6 +144,22 @@ public partial class SettingsWindow : Window
         e.Handled = true;
     }
 
+    /// <summary>
+    /// <paramref name="start"/> or its nearest ancestor of type T, or null; walks the visual tree,
+    /// and the logical tree from content elements (a Run has no visual parent).
+    /// </summary>
+    internal static T? FindAncestor<T>(DependencyObject start) where T : DependencyObject
+    {
+        DependencyObject? current = start;
+        while (current is not null and not T)
+        {
+            current = current is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+                ? System.Windows.Media.VisualTreeHelper.GetParent(current)
+                : LogicalTreeHelper.GetParent(current);
+        }
+        return current as T;
+    }
+
     private void UpdateWarmupLabel()
     {
         WarmupValueLabel.Text = $"{(int)WarmupSlider.Value} {LocalizationService.L("Unit_Ms")}";

@@ -15,7 +15,7 @@ namespace MpcNe.Configuration;
 /// or the WASAPI <c>MMDevice.ID</c> for the WASAPI kinds.
 /// </param>
 /// <param name="DisplayName">A human-readable name for the device, shown in the UI.</param>
-public sealed record OutputSelection(OutputKind Kind, string Id, string DisplayName)
+public sealed record OutputSelection(OutputKind Kind, string? Id, string DisplayName)
 {
     /// <summary>Creates a (not yet started) sink for this selection.</summary>
     public IAudioSink CreateSink() => Kind switch

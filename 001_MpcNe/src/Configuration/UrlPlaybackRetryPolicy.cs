@@ -24,6 +24,9 @@ public static class UrlPlaybackRetryPolicy
     /// </summary>
     public static readonly TimeSpan AvailabilityGrace = TimeSpan.FromSeconds(2);
 
+    /// <summary>Pause before resolving the URL again after a 403.</summary>
+    public static readonly TimeSpan RetryWaitTime = TimeSpan.FromSeconds(1);
+
     /// <summary>Cap on same-URL retries after a 403.</summary>
     public const int MaxRetryCount = 2;
 

@@ -1,2 +1,0 @@
-namespace MpcNe.Tests;
-public class SmokeTests { [Fact] public void Runs() => Assert.True(true); }
