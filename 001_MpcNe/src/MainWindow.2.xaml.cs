@@ -218,7 +218,7 @@ public partial class MainWindow : Window
 
         if (_player.State == PlaybackState.Playing && _player.Sink.RequiresReinitForCurrentSettings)
         {
-            await ReopenCurrentForSettingsAsync(applySettings: true);
+            await ReopenCurrentForSettingsAsync(resumePlayback: true);
         }
     }
 

@@ -202,7 +202,7 @@ public partial class MainWindow : Window
                     var currentItem = _currentOutputItem;
                     if (currentItem != null)
                     {
-                        if (await HandleOutputFailureAndFallbackAsync(currentItem, ex, pair.VideoUrl, autoPlayOnSuccess: true, audioPath: pair.AudioUrl ?? pair.VideoUrl, playInput: url))
+                        if (await HandleOutputFailureAndFallbackAsync(currentItem, ex, pair.VideoUrl, autoPlayOnSuccess: true, audioPath: pair.AudioUrl ?? pair.VideoUrl, originUrl: url))
                         {
                             if (entryToUpdateTitle == null)
                                 _playlistViewModel.ClearCurrentMarker();

@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         {
             if (_currentOutputItem != null)
             {
-                if (await HandleOutputFailureAndFallbackAsync(_currentOutputItem, ex, path, swapMediaPlayer: true))
+                if (await HandleOutputFailureAndFallbackAsync(_currentOutputItem, ex, path, autoPlayOnSuccess: true))
                 {
                     _playlistViewModel.ClearCurrentMarker();
                     ApplyInitialDisplay();
@@ -178,7 +178,8 @@ public partial class MainWindow : Window
     /// <param name="folderPath">Folder whose audio/video files are enumerated and queued.</param>
     /// <param name="customSavedName">If non-null, overrides the default derived save name.</param>
     /// <param name="enableArtistAlbumAutoRename">When true, post-load may auto-rename to Artist - Album.</param>
-    private void LoadFolderAsPlaylist(string folderPath, string? customSavedName, bool enableArtistAlbumAutoRename)
+    /// <param name="initialShuffleOn">When true, the loaded playlist plays in shuffled order.</param>
+    private void LoadFolderAsPlaylist(string folderPath, string? customSavedName, bool enableArtistAlbumAutoRename = false, bool initialShuffleOn = false)
     {
         string[] files = EnumerateSupportedFilesInFolder(folderPath);
         if (files.Length == 0)
@@ -196,7 +197,7 @@ public partial class MainWindow : Window
         RequestPlaylistAutoFit(applyWidth: false);
 
         // フォルダドロップでは現Playlistを置き換える。
-        _playlistViewModel.ReplaceWithSorted(files);
+        _playlistViewModel.ReplaceWithSorted(files, initialShuffleOn);
 
         string name = string.IsNullOrWhiteSpace(customSavedName)
             ? Path.GetFileName(folderPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
@@ -370,7 +371,7 @@ public partial class MainWindow : Window
             int displayedDeviceRate = _player.Sink.DeviceOutputSampleRate ?? deviceRate;
             string deviceRateLabel = FormatRateLabel(displayedDeviceRate, kHzUnit);
 
-            string loc1 = LocalizationService.L("");
+            string loc1 = LocalizationService.L("Status_Format_DsdPcm");
             FormatStatusItem.Content = $"DSD{dsdRate} / {rateLabel} → {loc1} {deviceRateLabel}";
             return;
         }

@@ -8,7 +8,6 @@ using MpcNe.Localization;
 using MpcNe.Playback;
 using MpcNe.Playback.Decoding;
 using MpcNe.Playback.Output;
-using MpcNe.Playback.Subtitle;
 using WpfMenuItem = System.Windows.Controls.MenuItem;
 
 namespace MpcNe;

@@ -4,10 +4,8 @@ using System.Windows.Controls;
 using MpcNe.Configuration;
 using MpcNe.Localization;
 using MpcNe.Playback;
-using MpcNe.Playback.Subtitle;
+using MpcNe.Playback.Decoding;
 using MpcNe.Theming;
-using MpcNe.View;
-using MpcNe.View.Applier;
 
 namespace MpcNe;
 

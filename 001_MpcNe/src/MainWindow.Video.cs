@@ -3,6 +3,7 @@ using System.Windows;
 using MpcNe.Configuration;
 using MpcNe.Localization;
 using MpcNe.Playback;
+using MpcNe.Playback.Decoding;
 using MpcNe.Playback.Output;
 using MpcNe.Playlist;
 using WpfRotateTransform = System.Windows.Media.RotateTransform;
@@ -118,7 +119,7 @@ public partial class MainWindow : Window
         {
             IdleSuppressor.Apply(state != PlaybackState.Playing
                 ? IdleSuppression.None
-                : _player.HasVideo ? IdleSuppression.DisplayRequired : IdleSuppression.SystemRequired);
+                : _player.HasVideo ? IdleSuppression.DisplayAndSleep : IdleSuppression.Sleep);
             UpdateStateDisplay();
         }));
     }

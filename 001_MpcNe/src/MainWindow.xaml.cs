@@ -9,8 +9,6 @@ using System.Windows.Controls;
 using MpcNe.Configuration;
 using MpcNe.Localization;
 using MpcNe.Playback;
-using MpcNe.Playback.Audio;
-using MpcNe.Playback.HardwareAccel;
 using MpcNe.Playback.Output;
 using MpcNe.Playback.Video;
 using MpcNe.Playlist;
