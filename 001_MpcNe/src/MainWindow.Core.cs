@@ -141,11 +141,6 @@ public partial class MainWindow : Window
         _videoRenderer = new WpfVideoRenderer(Dispatcher);
         _videoRenderer.BitmapChanged += OnVideoBitmapChanged;
         _videoRenderer.RotationChanged += OnVideoRotationChanged;
-        if (_videoRenderer.HostElement is { } host)
-        {
-            host.Visibility = Visibility.Collapsed;
-            VideoArea.Children.Insert(0, host);
-        }
         VideoImage.Source = s_defaultCoverArt.Value;
 
         _player = new MediaPlayer(sink, _videoRenderer);

@@ -234,6 +234,7 @@ public class PlaylistTests : IDisposable
         file.Dispose();
     }
 
+    /// <summary>Runs each posted callback at once, in order (as the UI thread would), and counts them.</summary>
     private sealed class CountingContext : SynchronizationContext
     {
         public int Posts;
@@ -241,7 +242,7 @@ public class PlaylistTests : IDisposable
         public override void Post(SendOrPostCallback d, object? state)
         {
             Interlocked.Increment(ref Posts);
-            base.Post(d, state);
+            d(state);
         }
     }
 }

@@ -1,7 +1,7 @@
 /*
  * ASIO output through NAudio's AsioOut, every driver call made on the AsioDriverThread. Native mode
  * runs the driver at the source's rate; Resample mode runs it at ResampleOutputSampleRate, the
- * source going through libswresample (SwrResamplingSampleProvider). The driver takes 32-bit float
+ * source going through libswresample (SwrResamplingSampleProvider). The driver is fed 32-bit float
  * samples, which AsioOut converts to the driver's own sample type. Loading the driver resets it,
  * and a DAC may need a while to lock to the new clock: the first PostResetDacMarginMs after a
  * load are played as silence. A later open at the same rate keeps the loaded driver.
@@ -109,7 +109,7 @@ public sealed class AsioAudioSink : QueuedAudioSink
             if (_output is { } output && _feed is { } feed && !_driverResetRequested
                 && feed.WaveFormat.SampleRate == driverRate && feed.WaveFormat.Channels == input.WaveFormat.Channels)
             {
-                // Same rate and channels: keep the driver running as it is, no reset.
+                // Same rate and channels: keep the loaded driver (no reset, no warm-up), paused until Play.
                 if (_running)
                 {
                     AsioDriverThread.Invoke(output.Pause);
@@ -146,7 +146,10 @@ public sealed class AsioAudioSink : QueuedAudioSink
         _openedResampleRate = resampleRate;
         IsResampleActive = mode == AsioPlaybackMode.Resample;
         DriverOutputSampleRate = driverRate;
-        _deviceFormat = (format.SampleRate, 32, true);
+        // The rate the source arrives at (the display shows the driver's rate beside it when resampling),
+        // and the driver's own sample type, into which AsioOut converts the float samples.
+        var driverFormat = _output!.OutputWaveFormat;
+        _deviceFormat = (format.SampleRate, driverFormat.BitsPerSample, driverFormat.Encoding == WaveFormatEncoding.IeeeFloat);
     }
 
     protected override void StartDevice()

@@ -62,13 +62,25 @@ internal static class FormatNegotiator
                 return $"FAILED START {ex.GetType().Name}: {ex.Message}";
             }
 
-            var answer = process.StandardOutput.ReadLineAsync();
-            if (!answer.Wait(s_answerTimeout) || answer.Result is null)
+            // An exception message in a FAILED answer can run over several lines: the lines after
+            // it are not answers, and are skipped here (or before the next request's answer).
+            var deadline = DateTime.UtcNow + s_answerTimeout;
+            while (true)
             {
-                Stop();
-                return answer.IsCompleted ? "FAILED EXITED" : "FAILED TIMEOUT";
+                var line = process.StandardOutput.ReadLineAsync();
+                var left = deadline - DateTime.UtcNow;
+                if (left <= TimeSpan.Zero || !line.Wait(left) || line.Result is null)
+                {
+                    Stop();
+                    return line.IsCompleted ? "FAILED EXITED" : "FAILED TIMEOUT";
+                }
+                if (line.Result.StartsWith("SUCCESS ", StringComparison.Ordinal)
+                    || line.Result.StartsWith("FAILED", StringComparison.Ordinal))
+                {
+                    return line.Result;
+                }
+                AsioDiagnosticLog.Line("[negotiator] " + line.Result);
             }
-            return answer.Result;
         }
     }
 

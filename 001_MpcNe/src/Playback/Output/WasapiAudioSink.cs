@@ -14,9 +14,6 @@ namespace MpcNe.Playback.Output;
 public abstract class WasapiAudioSink : QueuedAudioSink
 {
     private const int SharedLatencyMs = 100;
-    private static readonly TimeSpan s_stopTimeout = TimeSpan.FromSeconds(2);
-
-    private readonly ManualResetEventSlim _stopped = new(true);
     private MMDevice? _device;
     private WasapiOut? _output;
     private CountingWaveProvider? _tap;
@@ -61,7 +58,6 @@ public abstract class WasapiAudioSink : QueuedAudioSink
 
         var device = AcquireDevice(DeviceId);
         WasapiOut? output = null;
-        var context = SynchronizationContext.Current;
         try
         {
             IWaveProvider samples;
@@ -79,9 +75,6 @@ public abstract class WasapiAudioSink : QueuedAudioSink
             }
 
             var tap = new CountingWaveProvider(samples);
-            // WasapiOut raises PlaybackStopped on the context it was made on; with none it raises it
-            // on its own thread, where a flush waiting for it on the UI thread can still see it.
-            SynchronizationContext.SetSynchronizationContext(null);
             output = exclusiveFormat is null
                 ? new WasapiOut(device, AudioClientShareMode.Shared, true, SharedLatencyMs)
                 // The exclusive buffer length and timer-driven mode are those the negotiation opened.
@@ -103,23 +96,12 @@ public abstract class WasapiAudioSink : QueuedAudioSink
             device.Dispose();
             throw;
         }
-        finally
-        {
-            SynchronizationContext.SetSynchronizationContext(context);
-        }
     }
 
     /// <summary>The exclusive format and buffer length to open with, or (null, 0) for shared mode.</summary>
     protected abstract (WaveFormat? format, int bufferMs) ChooseExclusiveFormat(AudioFormat format);
 
-    protected override void StartDevice()
-    {
-        if (_output is { } output)
-        {
-            _stopped.Reset();
-            output.Play();
-        }
-    }
+    protected override void StartDevice() => _output?.Play();
 
     protected override void PauseDevice() => _output?.Pause();
 
@@ -129,8 +111,9 @@ public abstract class WasapiAudioSink : QueuedAudioSink
         {
             return;
         }
-        // Stop empties the device's buffer and starts its clock again at zero.
-        StopAndWait(output);
+        // Stop waits for WasapiOut's thread to end, empties the device's buffer and starts its
+        // clock again at zero.
+        output.Stop();
         _tap?.Reset();
     }
 
@@ -152,29 +135,15 @@ public abstract class WasapiAudioSink : QueuedAudioSink
         _deviceFormat = null;
         if (output is not null)
         {
-            StopAndWait(output);
+            output.Stop();
             output.PlaybackStopped -= OnPlaybackStopped;
             output.Dispose();
         }
         device?.Dispose();
     }
 
-    private void StopAndWait(WasapiOut output)
-    {
-        if (output.PlaybackState == PlaybackState.Stopped)
-        {
-            return;
-        }
-        output.Stop();
-        if (!_stopped.Wait(s_stopTimeout))
-        {
-            AsioDiagnosticLog.Line("[WASAPI] playback thread did not stop in time");
-        }
-    }
-
     private void OnPlaybackStopped(object? sender, StoppedEventArgs e)
     {
-        _stopped.Set();
         if (e.Exception is { } ex)
         {
             AsioDiagnosticLog.Line($"[WASAPI] playback stopped by error: {ex.GetType().Name}: {ex.Message}");
