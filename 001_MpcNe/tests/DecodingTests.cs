@@ -2,7 +2,6 @@
  * The FFmpeg decoders on the FFmpeg 7.1 libraries beside the test assembly: the video probe, PCM,
  * tags, cover, chapters, seeking and the failures an open can end in; and the swr resampler.
  */
-using System.Buffers.Binary;
 using System.Globalization;
 using MpcNe.Playback;
 using MpcNe.Playback.Decoding;
@@ -63,18 +62,12 @@ public sealed class DecodingTests : IDisposable
         }
 
         // DSF: one mono block of 4096 bytes (32768 one-bit samples at 64 x 44.1 kHz).
-        var dsf = new List<byte>();
-        dsf.AddRange("DSD "u8.ToArray().Concat(BitConverter.GetBytes(28L)).Concat(BitConverter.GetBytes(92L + 4096)).Concat(new byte[8]));
-        dsf.AddRange("fmt "u8.ToArray().Concat(BitConverter.GetBytes(52L)));
-        foreach (int field in new[] { 1, 0, 1, 1, 2822400, 1 })
-        {
-            dsf.AddRange(BitConverter.GetBytes(field));
-        }
-
-        dsf.AddRange(BitConverter.GetBytes(32768L).Concat(BitConverter.GetBytes(4096)).Concat(new byte[4]));
-        dsf.AddRange("data"u8.ToArray().Concat(BitConverter.GetBytes(12L + 4096)).Concat(Enumerable.Repeat((byte)0x69, 4096)));
+        byte[] L(long v) => BitConverter.GetBytes(v);
+        byte[] I(int v) => BitConverter.GetBytes(v);
         string path = Path.Combine(_dir, "a.dsf");
-        File.WriteAllBytes(path, dsf.ToArray());
+        File.WriteAllBytes(path, [.. "DSD "u8, .. L(28), .. L(92 + 4096), .. L(0), .. "fmt "u8, .. L(52), .. I(1), .. I(0),
+            .. I(1), .. I(1), .. I(2822400), .. I(1), .. L(32768), .. I(4096), .. I(0), .. "data"u8, .. L(12 + 4096),
+            .. Enumerable.Repeat((byte)0x69, 4096)]);
 
         using var dsd = new FFmpegAudioDecoder(path);
         Assert.Equal(new AudioFormat(352800, 1, SampleType.Float32, 0, false, 2822400, "DSD", 64, "DSF", false), dsd.Format);
@@ -213,22 +206,24 @@ public sealed class DecodingTests : IDisposable
             }
         }
 
-        var header = new byte[44];
-        "RIFF"u8.CopyTo(header);
-        BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(4), 36 + pcm.Length);
-        "WAVEfmt "u8.CopyTo(header.AsSpan(8));
-        BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(16), 16);
-        BinaryPrimitives.WriteInt16LittleEndian(header.AsSpan(20), 1);
-        BinaryPrimitives.WriteInt16LittleEndian(header.AsSpan(22), (short)channels);
-        BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(24), Rate);
-        BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(28), Rate * channels * bytes);
-        BinaryPrimitives.WriteInt16LittleEndian(header.AsSpan(32), (short)(channels * bytes));
-        BinaryPrimitives.WriteInt16LittleEndian(header.AsSpan(34), (short)bits);
-        "data"u8.CopyTo(header.AsSpan(36));
-        BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(40), pcm.Length);
-
         string path = Path.Combine(_dir, name);
-        File.WriteAllBytes(path, [.. header, .. pcm]);
+        using (var writer = new BinaryWriter(File.Create(path)))
+        {
+            writer.Write("RIFF"u8);
+            writer.Write(36 + pcm.Length);
+            writer.Write("WAVEfmt "u8);
+            writer.Write(16);
+            writer.Write((short)1);
+            writer.Write((short)channels);
+            writer.Write(Rate);
+            writer.Write(Rate * channels * bytes);
+            writer.Write((short)(channels * bytes));
+            writer.Write((short)bits);
+            writer.Write("data"u8);
+            writer.Write(pcm.Length);
+            writer.Write(pcm);
+        }
+
         return (path, pcm);
     }
 

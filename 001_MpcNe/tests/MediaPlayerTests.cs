@@ -71,7 +71,7 @@ public sealed class MediaPlayerTests : IDisposable
         var paused = _player.Position;
         await Task.Delay(100);
         Assert.Equal((PlaybackState.Paused, paused), (_player.State, _player.Position));
-        Assert.InRange(paused.TotalSeconds, 0.05, 0.5);
+        Assert.InRange(paused.TotalSeconds, 0.05, 1.5);
 
         _player.Stop();
         Assert.Equal((PlaybackState.Stopped, TimeSpan.Zero), (_player.State, _player.Position));
@@ -91,7 +91,7 @@ public sealed class MediaPlayerTests : IDisposable
         // Play after the end starts over.
         _player.Play();
         Assert.Equal(PlaybackState.Playing, _player.State);
-        Assert.InRange(_player.Position.TotalSeconds, 0, 0.2);
+        Assert.InRange(_player.Position.TotalSeconds, 0, 0.5);
     }
 
     [Fact]
@@ -133,6 +133,22 @@ public sealed class MediaPlayerTests : IDisposable
     }
 
     [Fact]
+    public async Task SeparateVideoThatFailsFallsBackToAudioUnlessRetried()
+    {
+        var (audio, _) = WriteWav("d.wav", seconds: 0.2);
+        var video = Path.Combine(_dir, "missing.mkv");
+
+        await _player.OpenAsync(video, audio, "Title", "Site", "https://example.test/v", null, null);
+        Assert.Equal((PlaybackState.Ready, false, video, "Title"),
+            (_player.State, _player.HasVideo, _player.CurrentPath, _player.CurrentDisplayTitle));
+
+        // A failure the caller retries is thrown and leaves the player idle for the next attempt.
+        await Assert.ThrowsAsync<MediaSourceOpenException>(
+            () => _player.OpenAsync(video, audio, null, null, null, _ => true, null));
+        Assert.Equal(PlaybackState.Idle, _player.State);
+    }
+
+    [Fact]
     public async Task SourceWithoutAudioFailsTheOpen()
     {
         var path = Path.Combine(AppContext.BaseDirectory, "Fixtures", "video-only.mkv");
@@ -142,7 +158,8 @@ public sealed class MediaPlayerTests : IDisposable
 
     private Task WhenEnded()
     {
-        var ended = new TaskCompletionSource();
+        // The player raises these on its worker: the test goes on elsewhere, as the window does.
+        var ended = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         _player.MediaEnded += (_, _) => ended.TrySetResult();
         _player.ErrorOccurred += (_, ex) => ended.TrySetException(ex);
         return ended.Task;

@@ -18,6 +18,7 @@ internal sealed unsafe class FFmpegStreamReader : IDisposable
     private readonly string _label;
     private readonly CancellationTokenSource _disposeCts = new();
     private readonly TimeSpan _containerDuration;
+    private readonly bool _seekableInput;
     private AVFormatContext* _format;
     private AVCodecContext* _codec;
     private AVPacket* _packet;
@@ -42,6 +43,7 @@ internal sealed unsafe class FFmpegStreamReader : IDisposable
             _containerDuration = format->duration > 0
                 ? ToTimeSpan(format->duration, new AVRational { num = 1, den = ffmpeg.AV_TIME_BASE })
                 : Stream->duration > 0 ? ToTimeSpan(Stream->duration, TimeBase) : TimeSpan.Zero;
+            _seekableInput = format->pb == null || (format->pb->seekable & ffmpeg.AVIO_SEEKABLE_NORMAL) != 0;
             ContainerName = ContainerFormat.DisplayName(Marshal.PtrToStringUTF8((IntPtr)format->iformat->name) ?? string.Empty);
             Chapters = ReadChapters();
 
@@ -83,8 +85,6 @@ internal sealed unsafe class FFmpegStreamReader : IDisposable
 
     public AVCodecContext* Codec => _codec;
 
-    public AVFormatContext* Format => _format;
-
     public AVRational TimeBase { get; }
 
     /// <summary>The container's start time, which the media clock counts from.</summary>
@@ -94,10 +94,8 @@ internal sealed unsafe class FFmpegStreamReader : IDisposable
     public TimeSpan Duration =>
         _timeline?.DurationFrom(StartTime.TotalSeconds) ?? _containerDuration;
 
-    public bool CanSeek =>
-        _timeline is not null
-        || (_containerDuration > TimeSpan.Zero
-            && (_format->pb == null || (_format->pb->seekable & ffmpeg.AVIO_SEEKABLE_NORMAL) != 0));
+    /// <summary>A DVD title set, or a source of known length whose input can seek (not a live stream).</summary>
+    public bool CanSeek => _timeline is not null || (_containerDuration > TimeSpan.Zero && _seekableInput);
 
     public string ContainerName { get; }
 
