@@ -2,7 +2,6 @@
  * The FFmpeg decoders on the FFmpeg 7.1 libraries beside the test assembly: the video probe, PCM,
  * tags, cover, chapters, seeking and the failures an open can end in; and the swr resampler.
  */
-using System.Globalization;
 using MpcNe.Playback;
 using MpcNe.Playback.Decoding;
 using MpcNe.Playback.Output;
@@ -80,6 +79,8 @@ public sealed class DecodingTests : IDisposable
         var (path, pcm) = WriteWav("seek.wav", 16, channels: 1, frames: Rate);
         using var audio = new FFmpegAudioDecoder(path);
         Assert.True(audio.CanSeek);
+        audio.Seek(TimeSpan.FromSeconds(9));
+        Assert.False(audio.TryReadBlock(out _, out _));
         audio.Seek(TimeSpan.FromSeconds(0.3));
         Assert.Equal(pcm[(Rate * 3 / 10 * 2)..], ReadAll(audio, out TimeSpan audioPts));
         Assert.Equal(TimeSpan.FromSeconds(0.3), audioPts);
@@ -158,8 +159,8 @@ public sealed class DecodingTests : IDisposable
     [Fact]
     public void DsdAndContainerLabels()
     {
-        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-        Assert.Equal(["2.8MHz", "5.6MHz", "11.2MHz", "22.5MHz"],
+        // Cut, not rounded, to one decimal (512 x 44.1 kHz = 22.5792 MHz), in the user's number format.
+        Assert.Equal(new[] { 2.8, 5.6, 11.2, 22.5 }.Select(mhz => $"{mhz:0.0}MHz"),
             new[] { 64, 128, 256, 512 }.Select(m => DsdSourceFormat.FormatRawRateLabel(m, "MHz")));
         Assert.True(ContainerFormat.ContainerImpliesCodec("DSF", "DSD"));
         Assert.True(ContainerFormat.ContainerImpliesCodec("WAV", "pcm"));

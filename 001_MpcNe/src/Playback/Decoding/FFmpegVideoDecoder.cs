@@ -3,7 +3,6 @@
  * frames (libswscale) stamped with their time on the media clock.
  */
 using System.Buffers;
-using System.Runtime.InteropServices;
 using FFmpeg.AutoGen;
 using MpcNe.Playback.Output;
 
