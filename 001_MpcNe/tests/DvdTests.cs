@@ -122,13 +122,9 @@ public class DvdTests
         using var timeline = VobNavigationTimeline.TryStart([vob]);
         Assert.NotNull(timeline);
 
-        TimeSpan? duration = null;
-        for (int i = 0; i < 200 && duration != TimeSpan.FromSeconds(1.5); i++)
-        {
-            Thread.Sleep(10);
-            duration = timeline!.DurationFrom(0);
-        }
-        Assert.Equal(TimeSpan.FromSeconds(1.5), duration);
+        // The walk runs in the background; wait for it to reach the end.
+        SpinWait.SpinUntil(() => timeline!.DurationFrom(0) == TimeSpan.FromSeconds(1.5), TimeSpan.FromSeconds(20));
+        Assert.Equal(TimeSpan.FromSeconds(1.5), timeline!.DurationFrom(0));
         Assert.Equal(TimeSpan.FromSeconds(1), timeline!.DurationFrom(0.5));
     }
 
