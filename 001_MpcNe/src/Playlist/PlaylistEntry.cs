@@ -37,8 +37,6 @@ public sealed class PlaylistEntry : INotifyPropertyChanged
 
     public string? Album { get; private set; }
 
-    public int? TrackNumber { get; private set; }
-
     /// <summary>Zero when unknown.</summary>
     public TimeSpan Duration { get; private set; }
 
@@ -68,13 +66,15 @@ public sealed class PlaylistEntry : INotifyPropertyChanged
     internal static PlaylistEntry FromItem(PlaylistItem item) =>
         new(item.Path, PlaylistKindClassifier.IsVideoFile(item.Path) ? PlaylistKind.Video : PlaylistKind.Music, item.Title);
 
-    /// <summary>Stores what the tags (or the site) tell of the entry; null values are unknown. DisplayName is left as it is.</summary>
+    /// <summary>
+    /// Stores what the tags (or the site) tell of the entry; null values are unknown. DisplayName is
+    /// left as it is. The track number is not shown anywhere, so it is not kept.
+    /// </summary>
     public void SetTagInfo(string? title, string? artist, string? album, int? trackNumber, TimeSpan duration)
     {
         Title = string.IsNullOrEmpty(title) ? null : title;
         Artist = string.IsNullOrEmpty(artist) ? null : artist;
         Album = string.IsNullOrEmpty(album) ? null : album;
-        TrackNumber = trackNumber;
         Duration = duration;
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
     }

@@ -239,7 +239,7 @@ public sealed class PlaylistViewModel
 
     private static void ApplyTags(PlaylistEntry entry, FileTags tags)
     {
-        entry.SetTagInfo(tags.Title ?? entry.Title, tags.Artist, tags.Album, entry.TrackNumber, tags.Duration);
+        entry.SetTagInfo(tags.Title ?? entry.Title, tags.Artist, tags.Album, null, tags.Duration);
         if (!string.IsNullOrEmpty(tags.Title))
         {
             entry.DisplayName = tags.Title;
