@@ -5,7 +5,9 @@
  * the sink falls back to shared mode), the reading of a SUCCESS answer into the format the device
  * is written in, and the ASIO Resample path up to the driver.
  */
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Runtime.Loader;
 using MpcNe.Configuration;
 using MpcNe.Playback;
 using MpcNe.Playback.Output;
@@ -73,8 +75,8 @@ public sealed class AudioOutputTests
     [Fact]
     public void SuccessAnswerGivesTheFormatAndBufferTheDeviceIsWrittenIn()
     {
-        var extensible = new WaveFormatExtensible(48000, 24, 2);
-        Assert.True(FormatNegotiator.TryParseSuccess($"SUCCESS 1 150 {Encode(extensible)}", out var format, out int bufferMs));
+        Assert.True(FormatNegotiator.TryParseSuccess(
+            $"SUCCESS 1 150 {HelperEncode("WaveFormatExtensible", 48000, 24, 2, 0)}", out var format, out int bufferMs));
         Assert.Equal((150, WaveFormatEncoding.Extensible, 48000, 24, 2, false),
             (bufferMs, format.Encoding, format.SampleRate, format.BitsPerSample, format.Channels, DeviceFormatWaveProvider.IsFloat(format)));
 
@@ -85,8 +87,17 @@ public sealed class AudioOutputTests
         Assert.Equal(new byte[] { 0xFF, 0xFF, 0x3F, 0xFF, 0xFF, 0x3F }, bytes[..6]);
 
         Assert.True(FormatNegotiator.TryParseSuccess(
-            $"SUCCESS 6 500 {Encode(WaveFormat.CreateIeeeFloatWaveFormat(96000, 2))}", out var floatFormat, out _));
-        Assert.Equal((96000, true), (floatFormat.SampleRate, DeviceFormatWaveProvider.IsFloat(floatFormat)));
+            $"SUCCESS 6 500 {HelperEncode("WaveFormat", 44100, 16, 2)}", out var pcmFormat, out _));
+        Assert.Equal((44100, 16, 2, false),
+            (pcmFormat.SampleRate, pcmFormat.BitsPerSample, pcmFormat.Channels, DeviceFormatWaveProvider.IsFloat(pcmFormat)));
+
+        // The 48 kHz source is resampled to the device's 44.1 kHz, still at 0.5 once the filter has settled.
+        using (var resampled = new DeviceFormatWaveProvider(new ConstantSamples(48000, 0.5f), pcmFormat))
+        {
+            var pcm = new byte[4 * 4410];
+            Assert.Equal(pcm.Length, resampled.Read(pcm, 0, pcm.Length));
+            Assert.InRange(BitConverter.ToInt16(pcm, pcm.Length - 4), 16300, 16500);
+        }
 
         Assert.False(FormatNegotiator.TryParseSuccess("FAILED NONE tried=84 refresh=0 last=[x]", out _, out _));
         Assert.False(FormatNegotiator.TryParseSuccess("SUCCESS 1 150 not-base64", out _, out _));
@@ -97,7 +108,7 @@ public sealed class AudioOutputTests
     public void AsioResampleModeFeedsTheDriverAtTheChosenRate()
     {
         var queue = new PcmQueue(new AudioFormat(44100, 2, SampleType.Int16), TimeSpan.FromSeconds(1));
-        var pcm = new byte[44100 / 2 * 4];
+        var pcm = new byte[44100 * 4];
         for (int i = 0; i < pcm.Length / 4; i++)
         {
             short value = (short)(16000 * Math.Sin(2 * Math.PI * 1000 * i / 44100));
@@ -124,25 +135,37 @@ public sealed class AudioOutputTests
                 if (left[i - 1] < 0 && left[i] >= 0) rising++;
             }
             Assert.InRange(rising, 399, 401);
+
+            // A seek empties the queue and the sink's flush starts the resampler afresh: none of the
+            // tone converted before it plays after it.
+            queue.Clear();
+            resampler!.Reset();
+            var afterFlush = new byte[4800 * 8];
+            Assert.Equal(afterFlush.Length, input.Read(afterFlush, 0, afterFlush.Length));
+            Assert.All(afterFlush, b => Assert.Equal(0, b));
         }
     }
 
     private static void AssertSeconds(double expected, TimeSpan actual) => Assert.Equal(expected, actual.TotalSeconds, 3);
 
-    private static string Encode(WaveFormat format)
+    // The helper's own EncodeFormat on a wave format of the helper's own NAudio, both loaded from
+    // FormatNegotiator/ into a context of their own beside the player's NAudio.
+    private static string HelperEncode(string waveFormatType, params object[] arguments)
     {
-        int size = Marshal.SizeOf(format);
-        var ptr = Marshal.AllocHGlobal(size);
-        try
+        var context = new HelperLoadContext();
+        var helper = context.LoadFromAssemblyPath(Path.Combine(FormatNegotiator.Folder, "WasapiFormatNegotiator.dll"));
+        var naudio = context.LoadFromAssemblyName(new AssemblyName("NAudio.Core"));
+        var format = Activator.CreateInstance(naudio.GetType("NAudio.Wave." + waveFormatType, throwOnError: true)!, arguments);
+        var encode = helper.GetType("Program", throwOnError: true)!.GetMethod("EncodeFormat", BindingFlags.NonPublic | BindingFlags.Static)!;
+        return (string)encode.Invoke(null, [format])!;
+    }
+
+    private sealed class HelperLoadContext() : AssemblyLoadContext(isCollectible: true)
+    {
+        protected override Assembly? Load(AssemblyName name)
         {
-            Marshal.StructureToPtr(format, ptr, false);
-            var bytes = new byte[size];
-            Marshal.Copy(ptr, bytes, 0, size);
-            return Convert.ToBase64String(bytes);
-        }
-        finally
-        {
-            Marshal.FreeHGlobal(ptr);
+            var path = Path.Combine(FormatNegotiator.Folder, name.Name + ".dll");
+            return File.Exists(path) ? LoadFromAssemblyPath(path) : null;
         }
     }
 
@@ -158,8 +181,8 @@ public sealed class AudioOutputTests
     }
 
     // A sink whose device the test drives: DeviceRead takes milliseconds of the 1 kHz mono source,
-    // Pending is what the device holds unplayed.
-    private sealed class DrivenSink : QueuedAudioSink
+    // Pending is what the device holds unplayed, DeviceFailed stops the device with an error.
+    internal sealed class DrivenSink : QueuedAudioSink
     {
         private ISampleProvider? _source;
 
@@ -170,6 +193,8 @@ public sealed class AudioOutputTests
         protected override double DevicePendingSeconds => Pending;
 
         public void DeviceRead(int ms) => _source!.Read(new float[ms], 0, ms);
+
+        public void DeviceFailed(Exception error) => ReportDeviceError(error);
 
         protected override void OpenDevice(AudioFormat format, ISampleProvider source) => _source = source;
 

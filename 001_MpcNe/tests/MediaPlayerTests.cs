@@ -149,6 +149,25 @@ public sealed class MediaPlayerTests : IDisposable
     }
 
     [Fact]
+    public async Task OutputThatStopsWithAnErrorEndsPlaybackInError()
+    {
+        var (path, _) = WriteWav("e.wav", seconds: 3);
+        using var player = new MediaPlayer(new AudioOutputTests.DrivenSink(), _renderer);
+        var failed = new TaskCompletionSource<Exception>(TaskCreationOptions.RunContinuationsAsynchronously);
+        player.ErrorOccurred += (_, ex) => failed.TrySetResult(ex);
+        await player.OpenAsync(path);
+        player.Play();
+
+        // The device takes nothing, so the worker fills the queue and waits in Write; then the device fails.
+        await Task.Delay(300);
+        var deviceError = new IOException("device removed");
+        ((AudioOutputTests.DrivenSink)player.Sink).DeviceFailed(deviceError);
+
+        Assert.Same(deviceError, await failed.Task.WaitAsync(s_timeout));
+        Assert.Equal(PlaybackState.Error, player.State);
+    }
+
+    [Fact]
     public async Task SourceWithoutAudioFailsTheOpen()
     {
         var path = Path.Combine(AppContext.BaseDirectory, "Fixtures", "video-only.mkv");

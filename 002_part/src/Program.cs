@@ -241,11 +241,10 @@ class Program
     // 把 WaveFormat 编码为 base64 字节
     internal static string EncodeFormat(WaveFormat fmt)
     {
-        int size = Marshal.SizeOf(fmt);
-        IntPtr ptr = Marshal.AllocHGlobal(size);
+        int size = 18 + fmt.ExtraSize;
+        IntPtr ptr = WaveFormat.MarshalToPtr(fmt);
         try
         {
-            Marshal.StructureToPtr(fmt, ptr, false);
             byte[] buffer = new byte[size];
             Marshal.Copy(ptr, buffer, 0, size);
             return Convert.ToBase64String(buffer);

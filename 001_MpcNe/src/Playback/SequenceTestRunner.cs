@@ -3,9 +3,10 @@
  * writes the outcome of every step to the diagnostic log. For each output it runs the item's
  * switch (which replaces the window's MediaPlayer), checks that the output's menu item is now the
  * checked one, opens the setup file on the window's current player, lets it play for a few seconds
- * and then judges the run: no player error, the window plays the setup file, and the position
- * advanced by at least half the time waited (or the file ended). Playback is stopped before the
- * next output. A failed step is logged and the run goes on with the next output.
+ * and then judges the run: no player error, the window plays the setup file, the position
+ * advanced by at least half the time waited (or the file ended), and an exclusive output did not
+ * fall back to shared mode. Playback is stopped before the next output. A failed step is logged
+ * and the run goes on with the next output.
  */
 using System.Diagnostics;
 using System.Windows.Controls;
@@ -114,9 +115,11 @@ public sealed class SequenceTestRunner
             var playingPath = _getEffectiveLocalPlaybackPath();
             bool playsSetupFile = string.Equals(playingPath, setupPath, StringComparison.OrdinalIgnoreCase);
             bool progressed = ended || advanced.TotalSeconds >= waited.Elapsed.TotalSeconds * MinProgressRatio;
-            bool ok = error is null && playsSetupFile && progressed;
+            bool fellBack = player.Sink is WasapiExclusiveAudioSink { FellBackToShared: true };
+            bool ok = error is null && playsSetupFile && progressed && !fellBack;
             AsioDiagnosticLog.Line(
                 $"[sequence] #{item.Number} {(ok ? "PASS" : "FAIL")}: '{item.Label}' state={player.State} "
+                + (fellBack ? "fell back to WASAPI shared " : string.Empty)
                 + $"advanced={advanced.TotalSeconds:F2}s in {waited.Elapsed.TotalSeconds:F2}s ended={ended} "
                 + $"format={player.Sink.CurrentFormat?.ToString() ?? "-"} playing='{playingPath ?? "<none>"}'"
                 + (error is null ? string.Empty : $" error={error.GetType().Name}: {error.Message}"));

@@ -126,6 +126,7 @@ public sealed class AsioAudioSink : QueuedAudioSink
                 var loaded = AsioDriverThread.Load(_driverName, newFeed);
                 _latencyFrames = AsioDriverThread.Invoke(() => loaded.PlaybackLatency);
                 loaded.DriverResetRequest += OnDriverResetRequest;
+                loaded.PlaybackStopped += OnPlaybackStopped;
                 _output = loaded;
                 _feed = newFeed;
                 _driverResetRequested = false;
@@ -175,7 +176,12 @@ public sealed class AsioAudioSink : QueuedAudioSink
     {
     }
 
-    protected override void RestartDeviceAfterFlush(bool playing) => _feed?.ResetCount();
+    // The resampler starts afresh, so what it converted before the flush is not played after it.
+    protected override void RestartDeviceAfterFlush(bool playing)
+    {
+        _resampler?.Reset();
+        _feed?.ResetCount();
+    }
 
     protected override void CloseDevice()
     {
@@ -189,6 +195,7 @@ public sealed class AsioAudioSink : QueuedAudioSink
         if (output is not null)
         {
             output.DriverResetRequest -= OnDriverResetRequest;
+            output.PlaybackStopped -= OnPlaybackStopped;
             try
             {
                 AsioDriverThread.Release(output);
@@ -207,6 +214,15 @@ public sealed class AsioAudioSink : QueuedAudioSink
     {
         _driverResetRequested = true;
         AsioDiagnosticLog.Line($"[ASIO] '{_driverName}' asked for a reset");
+    }
+
+    private void OnPlaybackStopped(object? sender, StoppedEventArgs e)
+    {
+        if (e.Exception is { } ex)
+        {
+            AsioDiagnosticLog.Line($"[ASIO] '{_driverName}' stopped by error: {ex.GetType().Name}: {ex.Message}");
+            ReportDeviceError(ex);
+        }
     }
 
     // What AsioOut reads: silence for the warm-up margin, then the current input, counting the

@@ -4,6 +4,7 @@
  * of the queue less what it still holds unplayed. Each sink adds its device: how to open it on the
  * queue's samples, start, pause and empty it, and how much audio it holds.
  */
+using System.Runtime.ExceptionServices;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 
@@ -20,6 +21,7 @@ public abstract class QueuedAudioSink : IAudioSink
     private int _generation;
     private bool _playing;
     private bool _disposed;
+    private volatile Exception? _deviceError;
 
     public AudioFormat? CurrentFormat { get; private set; }
 
@@ -63,6 +65,7 @@ public abstract class QueuedAudioSink : IAudioSink
             _playing = false;
             _queue?.Clear();
             _queue = null;
+            _deviceError = null;
             Interlocked.Increment(ref _generation);
 
             var queue = new PcmQueue(format, s_queueLength);
@@ -82,7 +85,11 @@ public abstract class QueuedAudioSink : IAudioSink
             return;
         }
         int generation = Generation;
-        queue.Write(pcm, cancellationToken, () => Generation == generation && !_disposed);
+        queue.Write(pcm, cancellationToken, () => Generation == generation && !_disposed && _deviceError is null);
+        if (_deviceError is { } error)
+        {
+            ExceptionDispatchInfo.Throw(error);
+        }
     }
 
     public void Play()
@@ -159,6 +166,9 @@ public abstract class QueuedAudioSink : IAudioSink
     protected abstract void RestartDeviceAfterFlush(bool playing);
 
     protected abstract void CloseDevice();
+
+    /// <summary>The device stopped with <paramref name="error"/>: the blocked or next Write throws it, until the next Open.</summary>
+    protected void ReportDeviceError(Exception error) => _deviceError = error;
 
     /// <summary>Seconds of audio the device has taken but not yet played.</summary>
     protected abstract double DevicePendingSeconds { get; }

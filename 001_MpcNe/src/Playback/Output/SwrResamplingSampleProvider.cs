@@ -168,6 +168,23 @@ internal sealed class SwrResamplingSampleProvider : ISampleProvider, IDisposable
 
     private readonly object _lock = new();
 
+    /// <summary>
+    /// Drops what was converted and not yet read, and the resampler's own history, so the next
+    /// read starts afresh on the source.
+    /// </summary>
+    public unsafe void Reset()
+    {
+        lock (_lock)
+        {
+            _pendingFrames = 0;
+            _flushed = false;
+            if (_swr != null)
+            {
+                SwrResampler.Reset(_swr);
+            }
+        }
+    }
+
     public unsafe void Dispose()
     {
         lock (_lock)

@@ -17,6 +17,7 @@ public abstract class WasapiAudioSink : QueuedAudioSink
     private MMDevice? _device;
     private WasapiOut? _output;
     private CountingWaveProvider? _tap;
+    private DeviceFormatWaveProvider? _converter;
     private (int rate, int bits, bool isFloat)? _deviceFormat;
 
     protected WasapiAudioSink(string? deviceId)
@@ -58,6 +59,7 @@ public abstract class WasapiAudioSink : QueuedAudioSink
 
         var device = AcquireDevice(DeviceId);
         WasapiOut? output = null;
+        DeviceFormatWaveProvider? converter = null;
         try
         {
             IWaveProvider samples;
@@ -70,7 +72,7 @@ public abstract class WasapiAudioSink : QueuedAudioSink
             }
             else
             {
-                samples = new DeviceFormatWaveProvider(source, exclusiveFormat);
+                samples = converter = new DeviceFormatWaveProvider(source, exclusiveFormat);
                 deviceFormat = (exclusiveFormat.SampleRate, exclusiveFormat.BitsPerSample, DeviceFormatWaveProvider.IsFloat(exclusiveFormat));
             }
 
@@ -85,6 +87,7 @@ public abstract class WasapiAudioSink : QueuedAudioSink
             _device = device;
             _output = output;
             _tap = tap;
+            _converter = converter;
             _deviceFormat = deviceFormat;
             AsioDiagnosticLog.Line(
                 $"[WASAPI] opened {(exclusiveFormat is null ? "shared" : "exclusive")} '{device.FriendlyName}' " +
@@ -93,6 +96,7 @@ public abstract class WasapiAudioSink : QueuedAudioSink
         catch
         {
             output?.Dispose();
+            converter?.Dispose();
             device.Dispose();
             throw;
         }
@@ -129,9 +133,11 @@ public abstract class WasapiAudioSink : QueuedAudioSink
     {
         var output = _output;
         var device = _device;
+        var converter = _converter;
         _output = null;
         _device = null;
         _tap = null;
+        _converter = null;
         _deviceFormat = null;
         if (output is not null)
         {
@@ -139,6 +145,7 @@ public abstract class WasapiAudioSink : QueuedAudioSink
             output.PlaybackStopped -= OnPlaybackStopped;
             output.Dispose();
         }
+        converter?.Dispose();
         device?.Dispose();
     }
 
@@ -147,6 +154,7 @@ public abstract class WasapiAudioSink : QueuedAudioSink
         if (e.Exception is { } ex)
         {
             AsioDiagnosticLog.Line($"[WASAPI] playback stopped by error: {ex.GetType().Name}: {ex.Message}");
+            ReportDeviceError(ex);
         }
     }
 
