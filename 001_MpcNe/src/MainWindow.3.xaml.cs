@@ -401,7 +401,7 @@ public partial class MainWindow : Window
         {
             _player.Pause();
         }
-        else if (_player.State is PlaybackState.Ready or PlaybackState.Paused or PlaybackState.Ended)
+        else if (_player.State is PlaybackState.Ready or PlaybackState.Paused or PlaybackState.Stopped or PlaybackState.Ended)
         {
             await PlayOrReopenAsync();
         }

@@ -301,7 +301,7 @@ public partial class MainWindow : Window
         }
 
         bool hasMedia = state != PlaybackState.Idle && state != PlaybackState.Loading;
-        bool canPlay = hasMedia && (state == PlaybackState.Ready || state == PlaybackState.Paused || state == PlaybackState.Stopped);
+        bool canPlay = hasMedia && (state == PlaybackState.Ready || state == PlaybackState.Paused || state == PlaybackState.Stopped || state == PlaybackState.Ended);
         bool isPlaying = state == PlaybackState.Playing;
         PlayPauseButton.IsEnabled = canPlay || isPlaying;
 

@@ -60,6 +60,12 @@ public sealed class DecodingTests : IDisposable
             Assert.InRange(ReadAll(mp3, out _).Length / 4, Rate / 5, Rate / 2);
         }
 
+        // FFmpeg flags WavPack lossy and lossless: it keeps its 16 bits.
+        using (var wavPack = new FFmpegAudioDecoder(Fixture("tone.wv")))
+        {
+            Assert.Equal((SampleType.Int16, 16, false), (wavPack.Format.SampleType, wavPack.Format.SourceBitsPerSample, wavPack.Format.IsLossy));
+        }
+
         // DSF: one mono block of 4096 bytes (32768 one-bit samples at 64 x 44.1 kHz).
         byte[] L(long v) => BitConverter.GetBytes(v);
         byte[] I(int v) => BitConverter.GetBytes(v);

@@ -133,6 +133,32 @@ public sealed class MediaPlayerTests : IDisposable
     }
 
     [Fact]
+    public async Task DvdTitleSetPlaysItsVideoOnTheNavTimeline()
+    {
+        // One title set: MPEG-2 video and MP2 audio in four VOBUs of ten 25 fps frames, whose NAV
+        // packs start them 0.4 s apart, the first frame 0.01 s after the stream starts.
+        var ifo = Path.Combine(AppContext.BaseDirectory, "Fixtures", "dvd", "VIDEO_TS.IFO");
+        var ended = WhenEnded();
+        await _player.OpenAsync(ifo);
+        Assert.True(_player.HasVideo);
+        Assert.Equal((160, 128, "MPEG-2", "MP2"),
+            (_player.VideoFormat!.Width, _player.VideoFormat.Height, _player.VideoFormat.CodecName, _player.Sink.CurrentFormat?.SourceCodecName));
+
+        _player.Play();
+        await ended.WaitAsync(s_timeout);
+        var shown = _renderer.Shown();
+        Assert.InRange(shown.Count, 10, 40);
+        Assert.Equal(shown.Order(), shown);
+        Assert.Equal(shown.Distinct(), shown);
+        Assert.Equal(1.61, _player.Duration.TotalSeconds, 2);
+
+        // A seek to 1 s goes to the third VOBU (0.81 s) and decodes on to the frame shown at 1 s.
+        _player.Seek(TimeSpan.FromSeconds(1));
+        Assert.True(SpinWait.SpinUntil(() => _renderer.Shown().Count > shown.Count, s_timeout));
+        Assert.Equal((0.97, 1.0), (Math.Round(_renderer.Shown()[shown.Count].TotalSeconds, 2), Math.Round(_player.Position.TotalSeconds, 2)));
+    }
+
+    [Fact]
     public async Task SeparateVideoThatFailsFallsBackToAudioUnlessRetried()
     {
         var (audio, _) = WriteWav("d.wav", seconds: 0.2);

@@ -30,6 +30,8 @@ public sealed class WpfVideoRenderer : IVideoRenderer
     private int _frontHeight;
     private int _frontStride;
     private WriteableBitmap? _bitmap;
+    // The bitmap's DPI, which makes its size in device-independent units the display size.
+    private (double x, double y) _dpi = (96, 96);
 
     public WpfVideoRenderer(Dispatcher dispatcher)
     {
@@ -54,9 +56,14 @@ public sealed class WpfVideoRenderer : IVideoRenderer
 
         _dispatcher.BeginInvoke(() =>
         {
-            // The next frame goes into a new bitmap, announced through BitmapChanged.
+            // The next frame goes into a new bitmap, announced through BitmapChanged; anamorphic
+            // video (a DVD's 720x480 at 16:9) is stretched to its display size through the DPI.
             _bitmap = null;
             _frontWidth = 0;
+            if (format is not null)
+            {
+                _dpi = (96.0 * format.Width / format.EffectiveDisplayWidth, 96.0 * format.Height / format.EffectiveDisplayHeight);
+            }
         });
         if (format is not null)
         {
@@ -115,7 +122,7 @@ public sealed class WpfVideoRenderer : IVideoRenderer
         bool created = false;
         if (_bitmap is null || _bitmap.PixelWidth != _frontWidth || _bitmap.PixelHeight != _frontHeight)
         {
-            _bitmap = new WriteableBitmap(_frontWidth, _frontHeight, 96, 96, PixelFormats.Bgra32, null);
+            _bitmap = new WriteableBitmap(_frontWidth, _frontHeight, _dpi.x, _dpi.y, PixelFormats.Bgra32, null);
             created = true;
         }
 

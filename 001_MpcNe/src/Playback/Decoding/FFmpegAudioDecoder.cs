@@ -204,7 +204,9 @@ public sealed unsafe class FFmpegAudioDecoder : IDisposable
         bool dsd = id is AVCodecID.AV_CODEC_ID_DSD_LSBF or AVCodecID.AV_CODEC_ID_DSD_MSBF
             or AVCodecID.AV_CODEC_ID_DSD_LSBF_PLANAR or AVCodecID.AV_CODEC_ID_DSD_MSBF_PLANAR;
         AVCodecDescriptor* descriptor = ffmpeg.avcodec_descriptor_get(id);
-        bool lossy = !dsd && descriptor != null && (descriptor->props & ffmpeg.AV_CODEC_PROP_LOSSY) != 0;
+        // FFmpeg flags some codecs (WavPack) as both: one that can be lossless is not taken as lossy.
+        bool lossy = !dsd && descriptor != null && (descriptor->props & ffmpeg.AV_CODEC_PROP_LOSSY) != 0
+            && (descriptor->props & ffmpeg.AV_CODEC_PROP_LOSSLESS) == 0;
         AVSampleFormat decoded = ffmpeg.av_get_packed_sample_fmt(codec->sample_fmt);
         bool sourceIsFloat = !dsd && !lossy && decoded is AVSampleFormat.AV_SAMPLE_FMT_FLT or AVSampleFormat.AV_SAMPLE_FMT_DBL;
         int sourceBits = dsd || lossy ? 0
