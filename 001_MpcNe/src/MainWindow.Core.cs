@@ -92,7 +92,6 @@ public partial class MainWindow : Window
     private string? _selectedSavedPlaylistName;
     private bool _lastPlaylistWasFolderDrop;
     private bool _pendingPlaylistAutoFit;
-    private bool _autoFitApplyWidth;
     private bool _autoFitGotTags;
     private bool _autoFitGotMediaOpened;
 
@@ -440,7 +439,6 @@ public partial class MainWindow : Window
     private void RequestPlaylistAutoFit(bool applyWidth)
     {
         _pendingPlaylistAutoFit = true;
-        _autoFitApplyWidth = applyWidth;
         _autoFitGotTags = false;
         _autoFitGotMediaOpened = false;
     }
@@ -459,8 +457,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Grows the window so the pane's list shows every entry (up to the work area height) and,
-    /// when asked, widens the pane to the widest entry shown.
+    /// Grows the window so the pane's list shows every entry (up to the work area height).
     /// </summary>
     private void ApplyPlaylistAutoFit()
     {
@@ -482,27 +479,6 @@ public partial class MainWindow : Window
         if (missingHeight > 0)
         {
             Height = Math.Min(Height + missingHeight, SystemParameters.WorkArea.Height);
-        }
-
-        if (_autoFitApplyWidth)
-        {
-            double widest = 0;
-            for (int i = 0; i < list.Items.Count; i++)
-            {
-                if (list.ItemContainerGenerator.ContainerFromIndex(i) is FrameworkElement container)
-                {
-                    container.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-                    widest = Math.Max(widest, container.DesiredSize.Width);
-                }
-            }
-            double missingWidth = widest - scroller.ViewportWidth;
-            if (missingWidth > 0)
-            {
-                double paneWidth = EffectivePlaylistPaneWidth() + missingWidth;
-                _settings.PlaylistPaneWidth = paneWidth;
-                Width = Math.Min(Width + missingWidth, SystemParameters.WorkArea.Width);
-                ApplyPlaylistPaneLayout();
-            }
         }
 
         ClampIntoWorkArea();

@@ -25,43 +25,12 @@ public partial class MainWindow
     ];
 
     /// <summary>
-    /// The first output menu item of <paramref name="kind"/>. With <paramref name="substring"/>,
-    /// only an item whose ASIO driver name / WASAPI device name contains it (null when none does);
-    /// without, for ASIO a preferred driver first, for WASAPI the default device.
+    /// The menu item of <see cref="FindFirstSelectionForKind"/>'s output, null when there is none.
+    /// That reads the same <paramref name="substring"/> the callers pass (--asio-driver /
+    /// --wasapi-device) and, without one, prefers <see cref="PreferredAsioDriverSubstrings"/>.
     /// </summary>
-    private MenuItem? FindFirstMenuItemForKind(OutputKind kind, string? substring)
-    {
-        var root = kind switch
-        {
-            OutputKind.Asio => OutputAsioMenu,
-            OutputKind.WasapiExclusive => OutputWasapiExclusiveMenu,
-            _ => OutputWasapiSharedMenu,
-        };
-        var items = EnumerateOutputMenuItems(root)
-            .Where(item => item.Tag is OutputSelection sel && sel.Kind == kind)
-            .ToList();
-
-        if (substring is not null)
-        {
-            return items.FirstOrDefault(item => item.Tag is OutputSelection sel
-                && sel.Id is not null
-                && (kind == OutputKind.Asio ? sel.Id : sel.DisplayName).Contains(substring, StringComparison.OrdinalIgnoreCase));
-        }
-
-        if (kind == OutputKind.Asio)
-        {
-            foreach (var prefer in PreferredAsioDriverSubstrings)
-            {
-                var preferred = items.FirstOrDefault(item => item.Tag is OutputSelection { Id: { } id }
-                    && id.Contains(prefer, StringComparison.OrdinalIgnoreCase));
-                if (preferred is not null)
-                {
-                    return preferred;
-                }
-            }
-        }
-        return items.FirstOrDefault();
-    }
+    private MenuItem? FindFirstMenuItemForKind(OutputKind kind, string? substring) =>
+        FindFirstSelectionForKind(kind) is { } selection ? FindMenuItemForSelection(selection) : null;
 
     /// <summary>
     /// Switches the player to the output of <paramref name="item"/> and checks it in the menus, as

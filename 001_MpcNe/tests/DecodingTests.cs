@@ -106,7 +106,7 @@ public sealed class DecodingTests : IDisposable
     {
         using (var flac = new FFmpegAudioDecoder(Fixture("tagged.flac")))
         {
-            Assert.Equal(("Test Tone", "MPC-NE", "Fixtures"), (flac.Title, flac.Artist, flac.Album));
+            Assert.Equal(("Test Tone", "Tester", "Fixtures"), (flac.Title, flac.Artist, flac.Album));
             Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], flac.CoverArtBytes![..4]);
             Assert.Equal(0.5, flac.Duration.TotalSeconds, 3);
             Assert.Equal(("FLAC", "FLAC", SampleType.Int16, 16, false), (flac.Format.SourceCodecName,

@@ -1,8 +1,9 @@
 /*
  * The command line, read once at start by App.OnStartup. Options take their value from the next
- * argument; the first argument that is not an option is the input the player opens at start (the
- * same argument a second instance forwards). A malformed option is logged and left unset, so a bad
- * command line still starts the player.
+ * argument; the first argument that is not an option is the input the player opens at start. A
+ * second instance forwards its very first argument, option or not, and the running player opens it
+ * only when it is an existing file. A malformed option is logged and left unset, so a bad command
+ * line still starts the player.
  */
 using MpcNe.Playback.Output;
 

@@ -70,10 +70,6 @@ public partial class PlaylistPaneControl : UserControl
     /// <summary>The name of the saved playlist selected in the selector, or null.</summary>
     public string? SelectedSavedPlaylist => SavedPlaylistCombo.SelectedItem as string;
 
-    /// <summary>The kind selected in the kind selector.</summary>
-    public PlaylistKind SelectedKind =>
-        KindCombo.SelectedItem is ComboBoxItem { Tag: PlaylistKind kind } ? kind : PlaylistKind.Music;
-
     /// <summary>The repeat mode selected; setting it from code does not raise RepeatModeChanged.</summary>
     public PlaylistRepeatMode RepeatMode
     {

@@ -230,7 +230,7 @@ public static class YtdlpResolver
     /// Blocks for up to VersionProbeTimeoutMs waiting for exit, then up to that long again for the
     /// output reads.
     /// </summary>
-    private static string ReadVersion(string exePath)
+    internal static string ReadVersion(string exePath)
     {
         var psi = new ProcessStartInfo(exePath, "--version")
         {
