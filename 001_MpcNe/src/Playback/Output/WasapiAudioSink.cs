@@ -123,6 +123,7 @@ public abstract class WasapiAudioSink : QueuedAudioSink
 
     protected override void RestartDeviceAfterFlush(bool playing)
     {
+        _converter?.Reset();
         if (playing)
         {
             StartDevice();
