@@ -258,6 +258,7 @@ public partial class MainWindow
         string? originUrl = _player.CurrentOriginUrl;
         var wasState = _player.State;
         bool wasPlaying = wasState is PlaybackState.Playing or PlaybackState.Paused;
+        bool resumePlayback = wasState == PlaybackState.Playing;
 
         if (wasPlaying)
         {
@@ -286,21 +287,21 @@ public partial class MainWindow
 
         if (originUrl is not null)
         {
-            await ReopenUrlOnCurrentSinkAsync(originUrl, menuItem, wasPlaying);
+            await ReopenUrlOnCurrentSinkAsync(originUrl, menuItem, resumePlayback);
         }
         else if (path is not null)
         {
             try
             {
                 await _player.OpenAsync(path);
-                if (wasPlaying)
+                if (resumePlayback)
                 {
                     _player.Play();
                 }
             }
             catch (Exception ex)
             {
-                await HandleOutputFailureAndFallbackAsync(menuItem, ex, path, wasPlaying);
+                await HandleOutputFailureAndFallbackAsync(menuItem, ex, path, resumePlayback);
             }
         }
     }

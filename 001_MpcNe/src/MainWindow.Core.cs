@@ -106,6 +106,23 @@ public partial class MainWindow : Window
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool UnregisterHotKey(IntPtr hWnd, int id);
 
+    private const uint MonitorDefaultToNearest = 2;
+
+    [DllImport("user32.dll")]
+    private static extern IntPtr MonitorFromWindow(IntPtr hwnd, uint dwFlags);
+
+    [DllImport("user32.dll")]
+    private static extern bool GetMonitorInfo(IntPtr hMonitor, ref MonitorInfo lpmi);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct MonitorInfo
+    {
+        public int Size;
+        public int MonitorLeft, MonitorTop, MonitorRight, MonitorBottom;
+        public int WorkLeft, WorkTop, WorkRight, WorkBottom;
+        public uint Flags;
+    }
+
     public MainWindow()
     {
         InitializeComponent();
@@ -278,10 +295,28 @@ public partial class MainWindow : Window
         chromeH = Math.Max(0, ActualHeight - VideoArea.ActualHeight);
     }
 
+    /// <summary>
+    /// The work area of the monitor the window is on, in WPF units; the primary monitor's before
+    /// the window has a handle.
+    /// </summary>
+    private Rect CurrentWorkArea()
+    {
+        IntPtr hwnd = new WindowInteropHelper(this).Handle;
+        var info = new MonitorInfo { Size = Marshal.SizeOf<MonitorInfo>() };
+        if (hwnd == IntPtr.Zero
+            || PresentationSource.FromVisual(this)?.CompositionTarget is not { } target
+            || !GetMonitorInfo(MonitorFromWindow(hwnd, MonitorDefaultToNearest), ref info))
+        {
+            return SystemParameters.WorkArea;
+        }
+        var work = new Rect(info.WorkLeft, info.WorkTop, info.WorkRight - info.WorkLeft, info.WorkBottom - info.WorkTop);
+        return Rect.Transform(work, target.TransformFromDevice);
+    }
+
     /// <summary>Shrinks the window to the work area if needed and moves it fully inside.</summary>
     private void ClampIntoWorkArea()
     {
-        var workArea = SystemParameters.WorkArea;
+        var workArea = CurrentWorkArea();
         if (Width > workArea.Width)
         {
             Width = workArea.Width;
@@ -317,7 +352,7 @@ public partial class MainWindow : Window
         }
 
         PrepareWindowedChrome(out double chromeW, out double chromeH);
-        var workArea = SystemParameters.WorkArea;
+        var workArea = CurrentWorkArea();
         double videoH = workArea.Height - chromeH;
         double videoW = videoH * sourceW / sourceH;
         if (videoW + chromeW > workArea.Width)
@@ -478,7 +513,7 @@ public partial class MainWindow : Window
         double missingHeight = list.Items.Count * first.ActualHeight - scroller.ActualHeight;
         if (missingHeight > 0)
         {
-            Height = Math.Min(Height + missingHeight, SystemParameters.WorkArea.Height);
+            Height = Math.Min(Height + missingHeight, CurrentWorkArea().Height);
         }
 
         ClampIntoWorkArea();

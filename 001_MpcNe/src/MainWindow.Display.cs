@@ -149,7 +149,7 @@ public partial class MainWindow
         double curW = VideoArea.ActualWidth;
         double curH = VideoArea.ActualHeight;
         double chromeH = ActualHeight - curH;
-        var workArea = SystemParameters.WorkArea;
+        var workArea = CurrentWorkArea();
         double maxH = workArea.Height - chromeH;
 
         actualItem.IsChecked = sourceSizeOpt is { } src
@@ -247,7 +247,7 @@ public partial class MainWindow
         }
 
         PrepareWindowedChrome(out double chromeW, out double chromeH);
-        var workArea = SystemParameters.WorkArea;
+        var workArea = CurrentWorkArea();
         double targetWinW = videoW + chromeW;
         double targetWinH = videoH + chromeH;
 

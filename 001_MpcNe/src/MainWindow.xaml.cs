@@ -123,7 +123,7 @@ namespace MpcNe
 
             if (wasNormalSized)
             {
-                var workArea = SystemParameters.WorkArea;
+                var workArea = CurrentWorkArea();
                 bool paneOnLeft = _settings.PlaylistPaneSide == PlaylistPaneSide.Left;
                 if (visible)
                 {
