@@ -1,5 +1,5 @@
 /*
- * WASAPI exclusive mode: on each open the format negotiator (the 002_part helper) finds a format
+ * WASAPI exclusive mode: on each open the format negotiator (the WasapiFormatNegotiator helper) finds a format
  * and buffer length the device takes for the source, and the device is opened with exactly that.
  * When the negotiator finds none, the sink plays in shared mode instead and says so through
  * FellBackToShared.

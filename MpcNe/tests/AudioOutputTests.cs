@@ -1,6 +1,6 @@
 /*
  * The audio output engine on Linux: the queue and position rules every sink rests on (through a
- * sink whose device is driven by the test), the exclusive sink's format negotiator (the 002_part
+ * sink whose device is driven by the test), the exclusive sink's format negotiator (the WasapiFormatNegotiator
  * helper, built into FormatNegotiator/ beside the tests; with no WASAPI here it answers FAILED, so
  * the sink falls back to shared mode), the reading of a SUCCESS answer into the format the device
  * is written in, and the ASIO Resample path up to the driver.

@@ -1,5 +1,5 @@
 /*
- * The exclusive sink's link to the 002_part helper (WasapiFormatNegotiator), which finds a format
+ * The exclusive sink's link to the WasapiFormatNegotiator helper, which finds a format
  * and buffer length the device accepts in WASAPI exclusive mode. The helper is built into the
  * FormatNegotiator/ sub-folder of the player's output (it runs on another NAudio version) and is
  * kept running in --warm mode: one request line "rate channels bits deviceId|-" in, one answer
