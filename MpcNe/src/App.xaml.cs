@@ -143,7 +143,7 @@ public partial class App : Application
         _lastUiHeartbeatTimestamp = System.Diagnostics.Stopwatch.GetTimestamp();
         _uiHeartbeatTimer = new DispatcherTimer(DispatcherPriority.Normal)
         {
-            Interval = TimeSpan.FromMilliseconds(50)
+            Interval = TimeSpan.FromMilliseconds(UiHeartbeatIntervalMs)
         };
         _uiHeartbeatTimer.Tick += OnUiHeartbeatTick;
         _uiHeartbeatTimer.Start();

@@ -154,7 +154,7 @@ public partial class MainWindow
 
         actualItem.IsChecked = sourceSizeOpt is { } src
             && IsAtSourceScale(curW, curH, src.W, src.H, 100);
-        fitHeightItem.IsChecked = Math.Abs(curH - maxH) <= 1.0;
+        fitHeightItem.IsChecked = Math.Abs(curH - maxH) <= WindowSizePresets.SizeMatchTolerancePx;
 
         foreach (var raw in host.Items)
         {
@@ -175,7 +175,7 @@ public partial class MainWindow
     {
         double targetW = srcW * percent / 100.0;
         double targetH = srcH * percent / 100.0;
-        return Math.Abs(currentW - targetW) <= 1.0 && Math.Abs(currentH - targetH) <= 1.0;
+        return Math.Abs(currentW - targetW) <= WindowSizePresets.SizeMatchTolerancePx && Math.Abs(currentH - targetH) <= WindowSizePresets.SizeMatchTolerancePx;
     }
 
     /// <summary>

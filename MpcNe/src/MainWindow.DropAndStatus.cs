@@ -17,7 +17,7 @@ namespace MpcNe;
 
 public partial class MainWindow : Window
 {
-    /// <summary>I-237: D&amp;DでPlaylistを空にせず1ファイル再生する経路。失敗時はHandleOutputFailureAndFallbackAsyncで出力をフォールバックする。</summary>
+    /// <summary>D&amp;DでPlaylistを空にせず1ファイル再生する経路。失敗時はHandleOutputFailureAndFallbackAsyncで出力をフォールバックする。</summary>
     private async Task PlayDroppedSingleAsync(string path)
     {
         try
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         return paths[0];
     }
 
-    /// <summary>I-209: 単一 .m3u8 ファイルを取り出す判定。</summary>
+    /// <summary>単一 .m3u8 ファイルを取り出す判定。</summary>
     private static string? TryGetSingleM3u8Path(string[] paths)
     {
         if (paths.Length != 1) { return null; }
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
         return TryGetSingleM3u8Path(paths);
     }
 
-    // I-199DVD: VIDEO_TS.IFO から解決したタイトルセットの IFO パス群があればそれを返す。
+    // VIDEO_TS.IFO から解決したタイトルセットの IFO パス群があればそれを返す。
     // 解決できないときはフォルダ直下の対応拡張子ファイルを自然順ソートで返す。
     // 列挙の失敗は例外の型名とメッセージをログに記録し、空配列を返す。
     private static string[] EnumerateSupportedFilesInFolder(string folderPath)
@@ -189,10 +189,10 @@ public partial class MainWindow : Window
             return;
         }
 
-        // I-237: 内容から Kind を再判定する。
+        // 内容から Kind を再判定する。
         ApplyKindFromContent(files);
 
-        // I-228: Show the Playlist pane before playlist-size auto-fit so height uses the real pane.
+        // Show the Playlist pane before playlist-size auto-fit so height uses the real pane.
         EnsurePlaylistPaneVisible();
         RequestPlaylistAutoFit(applyWidth: false);
 
@@ -305,7 +305,7 @@ public partial class MainWindow : Window
         bool isPlaying = state == PlaybackState.Playing;
         PlayPauseButton.IsEnabled = canPlay || isPlaying;
 
-        // I-172: Content は icon リソース、ToolTip は Button_Play/Button_Pause 語句。
+        // Content は icon リソース、ToolTip は Button_Play/Button_Pause 語句。
         // 再生中は Pause、それ以外は Play を表示
         string playPauseIconKey = isPlaying ? "Icon_Pause" : "Icon_Play";
         string playPauseToolTipKey = isPlaying ? "Button_Pause" : "Button_Play";
@@ -359,7 +359,7 @@ public partial class MainWindow : Window
         var bitUnit = LocalizationService.L("Unit_Bit");
         var kHzUnit = LocalizationService.L("Unit_KHz");
 
-        // D-1: DSD ソースは DSD倍率 / 生レート → デバイスレート を表示。
+        // DSD ソースは DSD倍率 / 生レート → デバイスレート を表示。
         var sourceFormat = _player.Sink.CurrentFormat;
         if (sourceFormat is { DsdMultiplier: > 0 } dsdFmt)
         {
@@ -367,30 +367,30 @@ public partial class MainWindow : Window
             string megaHzUnit = LocalizationService.L("Unit_MHz");
             string rateLabel = DsdSourceFormat.FormatRawRateLabel(dsdRate, megaHzUnit);
 
-            // D-1: デバイス出力レートがあればそれを、なければデバイスフォーマットのレートを表示
+            // デバイス出力レートがあればそれを、なければデバイスフォーマットのレートを表示
             int displayedDeviceRate = _player.Sink.DeviceOutputSampleRate ?? deviceRate;
             string deviceRateLabel = FormatRateLabel(displayedDeviceRate, kHzUnit);
 
-            string loc1 = LocalizationService.L("Status_Format_DsdPcm");
-            FormatStatusItem.Content = $"DSD{dsdRate} / {rateLabel} → {loc1} {deviceRateLabel}";
+            string dsdPcmLabel = LocalizationService.L("Status_Format_DsdPcm");
+            FormatStatusItem.Content = $"DSD{dsdRate} / {rateLabel} → {dsdPcmLabel} {deviceRateLabel}";
             return;
         }
 
-        // I-233: コンテナ名がコーデック名と一致・包含・含意する場合はコーデック名の表示を省く。
+        // コンテナ名がコーデック名と一致・包含・含意する場合はコーデック名の表示を省く。
         var srcFormat = _player.Sink.CurrentFormat;
         string? sourceCodecName = srcFormat?.SourceCodecName;
         string? sourceContainerName = srcFormat?.SourceContainerName;
         bool srcIsLossy = srcFormat?.IsLossy ?? false;
         // 非可逆コーデックではビット深度を表示しない
         bool hideBitsField = srcIsLossy;
-        bool edgeSuppression = !string.IsNullOrEmpty(sourceCodecName)
+        bool hideCodecName = !string.IsNullOrEmpty(sourceCodecName)
             && !string.IsNullOrEmpty(sourceContainerName)
             && (sourceContainerName.Equals(sourceCodecName, StringComparison.OrdinalIgnoreCase)
                 || sourceContainerName.Contains("(" + sourceCodecName + ")", StringComparison.OrdinalIgnoreCase)
                 || ContainerFormat.ContainerImpliesCodec(sourceContainerName, sourceCodecName));
 
         var displayParts = new List<string>(capacity: 3);
-        if (!string.IsNullOrEmpty(sourceCodecName) && !edgeSuppression)
+        if (!string.IsNullOrEmpty(sourceCodecName) && !hideCodecName)
         {
             displayParts.Add(sourceCodecName!);
         }

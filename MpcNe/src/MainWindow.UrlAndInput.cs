@@ -46,7 +46,7 @@ public partial class MainWindow : Window
                 pair.AudioUrl != null &&
                 !string.Equals(pair.AudioUrl, pair.VideoUrl, StringComparison.Ordinal);
             Func<Exception, bool>? shouldRetryVideoOpen =
-                separateVideoUrl && (withinAvailabilityWait || retryCount < 2)
+                separateVideoUrl && (withinAvailabilityWait || retryCount < UrlPlaybackRetryPolicy.MaxRetryCount)
                     ? UrlPlaybackRetryPolicy.IsHttp403
                     : null;
 
@@ -60,11 +60,11 @@ public partial class MainWindow : Window
                     pair.Extractor,
                     url,
                     shouldRetryVideoOpen,
-                    ex => UrlPlaybackRetryPolicy.IsHttp403(ex) && (withinAvailabilityWait || retryCount < 2),
+                    ex => UrlPlaybackRetryPolicy.IsHttp403(ex) && (withinAvailabilityWait || retryCount < UrlPlaybackRetryPolicy.MaxRetryCount),
                     default);
                 if (separateVideoUrl && !_player.HasVideo)
                 {
-                    AsioDiagnosticLog.Line($"[DiagOpenUrl-Retry] video could not be opened (retries used {retryCount}/{2}), " +
+                    AsioDiagnosticLog.Line($"[DiagOpenUrl-Retry] video could not be opened (retries used {retryCount}/{UrlPlaybackRetryPolicy.MaxRetryCount}), " +
                                            $"playing audio only for '{url}'");
                 }
                 else if (retryCount > 0)
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
             {
                 afterCatch = 1;
             }
-            catch (Exception ex) when (UrlPlaybackRetryPolicy.IsHttp403(ex) && retryCount < 2)
+            catch (Exception ex) when (UrlPlaybackRetryPolicy.IsHttp403(ex) && retryCount < UrlPlaybackRetryPolicy.MaxRetryCount)
             {
                 afterCatch = 2;
             }
@@ -95,7 +95,7 @@ public partial class MainWindow : Window
             {
                 retryCount++;
                 pairChanged = true;
-                AsioDiagnosticLog.Line($"[DiagOpenUrl-Retry] 403 detected on attempt {retryCount}/{2}, " +
+                AsioDiagnosticLog.Line($"[DiagOpenUrl-Retry] 403 detected on attempt {retryCount}/{UrlPlaybackRetryPolicy.MaxRetryCount}, " +
                                        $"retrying resolve+Open for '{url}'");
                 await AwaitAbortable(async () =>
                                      {
@@ -473,7 +473,7 @@ public partial class MainWindow : Window
         var pos = _player.Position;
         int currentIndex = GetCurrentChapterIndex(pos);
         TimeSpan? target = null;
-        string? caseLabel = null;
+        string? boundaryDetail = null;
         if (direction > 0)
         {
             int nextIndex = currentIndex + 1;
@@ -503,7 +503,6 @@ public partial class MainWindow : Window
             AsioDiagnosticLog.Line($"[DiagChapter] direction={direction:+0;-0} pos={pos.TotalSeconds:F3}s skipped=NoTarget");
             return;
         }
-        string boundaryDetail;
         if (currentIndex + 1 < chapters.Count)
         {
             double posMs = pos.TotalMilliseconds;
@@ -512,16 +511,16 @@ public partial class MainWindow : Window
             var after2 = currentIndex + 2 < chapters.Count
                 ? $"{chapters[currentIndex + 2].Start.TotalMilliseconds:F3}ms"
                 : "n/a";
-            caseLabel =
+            boundaryDetail =
                 $"posMs={posMs:F3} curIdx={currentIndex} nextStart[{currentIndex + 1}]={nextMs:F3}ms diffMs={diffMs:+0.000;-0.000;0.000} next2[{currentIndex + 2}]={after2}";
         }
         else
         {
-            caseLabel = $"posMs={pos.TotalMilliseconds:F3} curIdx={currentIndex} (no next chapter)";
+            boundaryDetail = $"posMs={pos.TotalMilliseconds:F3} curIdx={currentIndex} (no next chapter)";
         }
         AsioDiagnosticLog.Line($"[DiagChapter] direction={direction:+0;-0} pos={pos.TotalSeconds:F3}s " +
                                $"target={target.Value.TotalSeconds:F3}s chapters={chapters.Count}");
-        AsioDiagnosticLog.Line($"[DiagChapterBoundary] {caseLabel}");
+        AsioDiagnosticLog.Line($"[DiagChapterBoundary] {boundaryDetail}");
         SeekTo(target.Value);
     }
 

@@ -181,17 +181,17 @@ namespace MpcNe
 
             if (show)
             {
-                var xar = new GridLength(1, GridUnitType.Star);
+                var star = new GridLength(1, GridUnitType.Star);
                 var fixedW = new GridLength(w);
                 if (videoCol == 0)
                 {
-                    CentralColumn0.Width = xar;
+                    CentralColumn0.Width = star;
                     PlaylistPaneColumn.Width = fixedW;
                 }
                 else
                 {
                     CentralColumn0.Width = fixedW;
-                    PlaylistPaneColumn.Width = xar;
+                    PlaylistPaneColumn.Width = star;
                 }
                 PlaylistSplitterColumn.Width = GridLength.Auto;
                 PlaylistSplitter.Visibility = Visibility.Visible;
@@ -199,19 +199,19 @@ namespace MpcNe
             }
             else
             {
-                var xar = new GridLength(1, GridUnitType.Star);
-                var z = new GridLength(0);
+                var star = new GridLength(1, GridUnitType.Star);
+                var zero = new GridLength(0);
                 if (videoCol == 0)
                 {
-                    CentralColumn0.Width = xar;
-                    PlaylistPaneColumn.Width = z;
+                    CentralColumn0.Width = star;
+                    PlaylistPaneColumn.Width = zero;
                 }
                 else
                 {
-                    CentralColumn0.Width = z;
-                    PlaylistPaneColumn.Width = xar;
+                    CentralColumn0.Width = zero;
+                    PlaylistPaneColumn.Width = star;
                 }
-                PlaylistSplitterColumn.Width = z;
+                PlaylistSplitterColumn.Width = zero;
                 PlaylistSplitter.Visibility = Visibility.Collapsed;
                 PlaylistPaneControl.Visibility = Visibility.Collapsed;
             }
@@ -424,14 +424,14 @@ namespace MpcNe
 
             var items = new List<MpcNe.Playback.SequenceTestRunner.TestItem>();
 
-            int p = 0;
+            int number = 0;
 
             MenuItem? asioItem = FindFirstMenuItemForKind(OutputKind.Asio, CliOptions.AsioDriverSubstring);
             if (asioItem != null)
             {
                 items.Add(new MpcNe.Playback.SequenceTestRunner.TestItem(
                     $"ASIO / {(asioItem.Tag as OutputSelection)?.DisplayName}",
-                    ++p,
+                    ++number,
                     asioItem,
                     () => SwitchOutputAsync(asioItem)));
             }
@@ -441,7 +441,7 @@ namespace MpcNe
             {
                 items.Add(new MpcNe.Playback.SequenceTestRunner.TestItem(
                     $"WASAPI 共有 / {(wasapiSharedItem.Tag as OutputSelection)?.DisplayName}",
-                    ++p,
+                    ++number,
                     wasapiSharedItem,
                     () => SwitchOutputAsync(wasapiSharedItem)));
             }
@@ -451,7 +451,7 @@ namespace MpcNe
             {
                 items.Add(new MpcNe.Playback.SequenceTestRunner.TestItem(
                     $"WASAPI 排他 / {(wasapiExclusiveItem.Tag as OutputSelection)?.DisplayName}",
-                    ++p,
+                    ++number,
                     wasapiExclusiveItem,
                     () => SwitchOutputAsync(wasapiExclusiveItem)));
             }
@@ -477,11 +477,11 @@ namespace MpcNe
                 return;
             }
 
-            var (bin, subdirs) = MpcNe.Playback.SequenceSetupFinder.FindPerBinSetupFiles(folder);
+            var (setupFiles, subdirs) = MpcNe.Playback.SequenceSetupFinder.FindPerBinSetupFiles(folder);
             AsioDiagnosticLog.Line(
-                $"[sequence] scanning '{folder}': {subdirs.Count} subdirectory(ies); matched {bin.Count} .bin file(s)");
+                $"[sequence] scanning '{folder}': {subdirs.Count} subdirectory(ies); matched {setupFiles.Count} .bin file(s)");
 
-            if (bin.Count == 0)
+            if (setupFiles.Count == 0)
             {
                 var examined = subdirs.Count == 0
                     ? $"  ・ '{folder}' にサブディレクトリが見つかりませんでした (X道場ファイル のような親フォルダが必要)"
@@ -501,9 +501,7 @@ namespace MpcNe
                 return;
             }
 
-            IReadOnlyList<string> bothPaths = bin;
-
-            foreach (var setupFile in bothPaths)
+            foreach (var setupFile in setupFiles)
             {
                 try
                 {
@@ -535,7 +533,7 @@ namespace MpcNe
 
                 AsioDiagnosticLog.Line(
                     $"[sequence] === running over shared setup file: {setupPath}" +
-                    $"  (bin={bin.Contains(setupPath)})");
+                    $"  (bin={setupFiles.Contains(setupPath)})");
                 AsioDiagnosticLog.Header(
                     $"Sequence setup file: {setupPath}");
 
@@ -545,7 +543,7 @@ namespace MpcNe
                     GetEffectiveLocalPlaybackPath,
                     items,
                     setupEntry,
-                    closingWindow: false);
+                    closeWindowWhenDone: false);
                 await runner.RunAsync();
             }
 
@@ -943,17 +941,17 @@ namespace MpcNe
                 }
                 return null;
             }
-            if (item.Tag is not OutputSelection sel2)
+            if (item.Tag is not OutputSelection selection)
             {
                 return null;
             }
             try
             {
-                return (sel2.CreateSink(), item);
+                return (selection.CreateSink(), item);
             }
             catch (Exception ex)
             {
-                AsioDiagnosticLog.Line($"[selection] {sel2.Kind}/{sel2.Id ?? "(default)"} failed to instantiate: {ex.Message}");
+                AsioDiagnosticLog.Line($"[selection] {selection.Kind}/{selection.Id ?? "(default)"} failed to instantiate: {ex.Message}");
                 return null;
             }
         }

@@ -24,10 +24,10 @@ public class SequenceSetupFinderTests : IDisposable
         var bare = Touch("bin other/u-setup_1");
         Touch("notes/readme.txt");
 
-        var (bin, subdirs) = SequenceSetupFinder.FindPerBinSetupFiles(_root);
+        var (setupFiles, subdirs) = SequenceSetupFinder.FindPerBinSetupFiles(_root);
 
         Assert.Equal(4, subdirs.Count);
-        Assert.Equal(new[] { bare, sound, video }, bin);
+        Assert.Equal(new[] { bare, sound, video }, setupFiles);
         Assert.True(SequenceSetupFinder.IsVideoExtension(Path.GetExtension(video)));
         Assert.False(SequenceSetupFinder.IsVideoExtension(Path.GetExtension(sound)));
         Assert.False(SequenceSetupFinder.IsVideoExtension(Path.GetExtension(bare)));
@@ -47,9 +47,9 @@ public class SequenceSetupFinderTests : IDisposable
         Touch("c/deeper/u-setup_1.wav");
         Touch("u-setup_1.wav");
 
-        var (bin, subdirs) = SequenceSetupFinder.FindPerBinSetupFiles(_root);
+        var (setupFiles, subdirs) = SequenceSetupFinder.FindPerBinSetupFiles(_root);
 
-        Assert.Equal(new[] { lowest }, bin);
+        Assert.Equal(new[] { lowest }, setupFiles);
         Assert.Equal(new[] { "a", "b", "c" }, subdirs.Select(Path.GetFileName));
         Assert.Empty(SequenceSetupFinder.FindPerBinSetupFiles(Path.Combine(_root, "missing")).subdirs);
     }

@@ -122,7 +122,7 @@ class Program
                             try { tryOut?.Dispose(); } catch { }
 
                             // 设备已被抢占/失效，刷新 MMDevice 后再试
-                            if (ex is COMException ce2 && ce2.HResult == unchecked((int)0x88890004))
+                            if (ex is COMException comEx && comEx.HResult == unchecked((int)0x88890004))
                             {
                                 try { dev.Dispose(); } catch { }
                                 try { e.Dispose(); } catch { }

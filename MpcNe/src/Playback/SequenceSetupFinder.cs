@@ -17,21 +17,21 @@ public static partial class SequenceSetupFinder
     private static partial Regex SetupNamePattern();
 
     /// <summary>
-    /// Scans the sub-folders of <paramref name="folder"/>: <c>bin</c> holds the full path of each
+    /// Scans the sub-folders of <paramref name="folder"/>: <c>setupFiles</c> holds the full path of each
     /// bin's setup file, in bin order; <c>subdirs</c> the full paths of all sub-folders examined.
     /// A folder that cannot be read gives no setup file.
     /// </summary>
-    public static (IReadOnlyList<string> bin, IReadOnlyList<string> subdirs) FindPerBinSetupFiles(string folder)
+    public static (IReadOnlyList<string> setupFiles, IReadOnlyList<string> subdirs) FindPerBinSetupFiles(string folder)
     {
         var subdirs = new List<string>();
-        var bin = new List<string>();
+        var setupFiles = new List<string>();
         try
         {
             subdirs.AddRange(Directory.EnumerateDirectories(folder));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            return (bin, subdirs);
+            return (setupFiles, subdirs);
         }
         subdirs.Sort(StringComparer.OrdinalIgnoreCase);
 
@@ -39,10 +39,10 @@ public static partial class SequenceSetupFinder
         {
             if (TryFindSetupFile(subdir) is { } setupFile)
             {
-                bin.Add(setupFile);
+                setupFiles.Add(setupFile);
             }
         }
-        return (bin, subdirs);
+        return (setupFiles, subdirs);
     }
 
     /// <summary>True for a dotted extension (".mp4") of a supported video format, compared case-insensitively.</summary>

@@ -30,25 +30,25 @@ public sealed class SequenceTestRunner
     private readonly Func<string?> _getEffectiveLocalPlaybackPath;
     private readonly IReadOnlyList<TestItem> _items;
     private readonly PlaylistEntry _setupEntry;
-    private readonly bool _closingWindow;
+    private readonly bool _closeWindowWhenDone;
 
     /// <param name="player">The window's player when the run starts; it is stopped first so the first switch does not resume it.</param>
     /// <param name="getEffectiveLocalPlaybackPath">The local file the window plays now (null: none).</param>
-    /// <param name="closingWindow">Close the window when the run is over.</param>
+    /// <param name="closeWindowWhenDone">Close the window when the run is over.</param>
     public SequenceTestRunner(
         MediaPlayer player,
         MainWindow window,
         Func<string?> getEffectiveLocalPlaybackPath,
         IReadOnlyList<TestItem> items,
         PlaylistEntry setupEntry,
-        bool closingWindow)
+        bool closeWindowWhenDone)
     {
         _initialPlayer = player;
         _window = window;
         _getEffectiveLocalPlaybackPath = getEffectiveLocalPlaybackPath;
         _items = items;
         _setupEntry = setupEntry;
-        _closingWindow = closingWindow;
+        _closeWindowWhenDone = closeWindowWhenDone;
     }
 
     public async Task RunAsync()
@@ -67,7 +67,7 @@ public sealed class SequenceTestRunner
         }
 
         AsioDiagnosticLog.Line($"[sequence] done: {passed}/{_items.Count} output(s) passed, setup='{setupPath}'");
-        if (_closingWindow)
+        if (_closeWindowWhenDone)
         {
             _window.Close();
         }

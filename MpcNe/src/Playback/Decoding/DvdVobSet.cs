@@ -107,12 +107,12 @@ public sealed class DvdVobSet
 
     static DvdVobSet Build(string ifoPath, TitleSetContents titleSet)
     {
-        var build = new DvdVobSet(ifoPath, titleSet.TitleSetNumber, titleSet.VobPaths);
+        var vobSet = new DvdVobSet(ifoPath, titleSet.TitleSetNumber, titleSet.VobPaths);
         AsioDiagnosticLog.Line(
             $"{LogTag} resolved ifo={Path.GetFileName(ifoPath)} titleSet={titleSet.TitleSetNumber} " +
             $"vobs={titleSet.VobPaths.Count} audio={titleSet.DeclaresAudio} " +
             $"totalSectors={TotalSectors(titleSet.VobPaths)}");
-        return build;
+        return vobSet;
     }
 
     // The VOBs belonging to one title set: VTS_XX_1 through VTS_XX_9, stopping
@@ -129,7 +129,7 @@ public sealed class DvdVobSet
             if (!info.Exists) break;
 
             // A misaligned VOB is excluded; the set is not built from it.
-            if (info.Length == 0 || info.Length % 2048L != 0L)
+            if (info.Length == 0 || info.Length % VobNavigationTimeline.SectorSizeBytes != 0L)
             {
                 AsioDiagnosticLog.Line($"{LogTag} not a whole number of sectors: {Path.GetFileName(vobPath)} size={info.Length}");
                 vobPaths.Clear();
@@ -172,7 +172,7 @@ public sealed class DvdVobSet
     static long TotalSectors(IReadOnlyList<string> vobPaths)
     {
         long total = 0;
-        foreach (string vobPath in vobPaths) total += new FileInfo(vobPath).Length / 2048L;
+        foreach (string vobPath in vobPaths) total += new FileInfo(vobPath).Length / VobNavigationTimeline.SectorSizeBytes;
         return total;
     }
 
@@ -186,8 +186,8 @@ public sealed class DvdVobSet
         {
             using var stream = new FileStream(
                 ifoPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite,
-                bufferSize: 2048, FileOptions.SequentialScan);
-            var sector = new byte[2048];
+                bufferSize: VobNavigationTimeline.SectorSizeBytes, FileOptions.SequentialScan);
+            var sector = new byte[VobNavigationTimeline.SectorSizeBytes];
 
             if (!TryReadAt(stream, 0, sector)) return NotDvd;
 
@@ -213,7 +213,7 @@ public sealed class DvdVobSet
             // table leads with a big-endian uint16 title count, followed by
             // 12-byte entries from byte 8.
             long titleTableSector = BinaryPrimitives.ReadUInt32BigEndian(sector.AsSpan(TitleTableSectorFieldOffset));
-            if (!TryReadAt(stream, titleTableSector * 2048L, sector))
+            if (!TryReadAt(stream, titleTableSector * VobNavigationTimeline.SectorSizeBytes, sector))
             {
                 AsioDiagnosticLog.Line($"{LogTag} title table sector {titleTableSector} is outside the IFO");
                 return NotDvd;
@@ -250,8 +250,8 @@ public sealed class DvdVobSet
         {
             using var stream = new FileStream(
                 titleSetIfoPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite,
-                bufferSize: 2048, FileOptions.SequentialScan);
-            var sector = new byte[2048];
+                bufferSize: VobNavigationTimeline.SectorSizeBytes, FileOptions.SequentialScan);
+            var sector = new byte[VobNavigationTimeline.SectorSizeBytes];
             if (!TryReadAt(stream, 0, sector)) return true;
             if (Encoding.ASCII.GetString(sector, 0, IdentifierLength) != TitleSetIdentifier) return true;
 

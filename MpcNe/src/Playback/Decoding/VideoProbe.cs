@@ -5,7 +5,7 @@ using MpcNe.Playback.Output;
 namespace MpcNe.Playback.Decoding;
 
 /// <summary>
-/// Day 1 deliverable: open → decode all frames → assert monotonic PTS.
+/// Open → decode all frames → assert monotonic PTS.
 ///
 /// Strictly diagnostic: results are written to <see cref="AsioDiagnosticLog"/>,
 /// and failures to open the file are logged rather than thrown.
@@ -113,7 +113,7 @@ public static class VideoProbe
                 $"max={(maxGapMs == double.MinValue ? 0 : maxGapMs):F2}] " +
                 $"decodeWall={wall.Elapsed.TotalSeconds:F2}s " +
                 $"decodeRate={decodeRateFps:F1}fps");
-            // Day-1 gate: drain to natural EOF + report monotonic PTS.
+            // Drain to natural EOF + report monotonic PTS.
             AsioDiagnosticLog.Line(
                 regressions == 0
                     ? "[VideoProbe] RESULT: PTS strictly monotonic — decode pipeline OK"

@@ -291,7 +291,7 @@ public sealed class VobNavigationTimeline : IDisposable
         int vobuIndex;
         int vobuCount;
         long offsetTicks;
-        bool beyondWalked;
+        bool beforeFirstVobu;
         bool walkEnded;
         long position;
 
@@ -307,8 +307,8 @@ public sealed class VobNavigationTimeline : IDisposable
 
             vobuIndex = FindVobuIndexLocked(targetTicks);
             vobu = _vobus[vobuIndex];
-            beyondWalked = targetTicks < _vobus[0].ContinuousStartTicks;
-            position = beyondWalked ? 0 : vobu.Sector * SectorSizeBytes;
+            beforeFirstVobu = targetTicks < _vobus[0].ContinuousStartTicks;
+            position = beforeFirstVobu ? 0 : vobu.Sector * SectorSizeBytes;
             offsetTicks = FindSegmentOffsetLocked(position);
             walkEnded = _walkEnded;
         }
@@ -321,7 +321,7 @@ public sealed class VobNavigationTimeline : IDisposable
 
         AsioDiagnosticLog.Line($"[DiagVobSeek] decoder={decoderLabel} target={targetTicks / (double)PtmClockHz:F3}s "
             + $"vobu=#{vobuIndex}/{vobuCount} sector={vobu.Sector} "
-            + $"vobuStart={vobu.ContinuousStartTicks / (double)PtmClockHz:F3}s fileHead={beyondWalked} "
+            + $"vobuStart={vobu.ContinuousStartTicks / (double)PtmClockHz:F3}s fileHead={beforeFirstVobu} "
             + $"byte={position} offset={offsetTicks / (double)PtmClockHz:F4}s walkEnded={walkEnded} ret={status}");
         return status;
     }
@@ -358,7 +358,7 @@ public sealed class VobNavigationTimeline : IDisposable
         while (low <= high)
         {
             var mid = (low + high) / 2;
-            if (_segments[mid].StartSector * (long)SectorSizeBytes <= position)
+            if (_segments[mid].StartSector * SectorSizeBytes <= position)
             {
                 result = mid;
                 low = mid + 1;
@@ -577,8 +577,8 @@ public sealed class VobNavigationTimeline : IDisposable
             return -1;
         }
 
-        var position2 = lengthPosition + HeaderLengthFieldLength + BinaryPrimitives.ReadUInt16BigEndian(sector.Slice(lengthPosition));
-        return position2 > sector.Length ? -1 : position2;
+        var nextPosition = lengthPosition + HeaderLengthFieldLength + BinaryPrimitives.ReadUInt16BigEndian(sector.Slice(lengthPosition));
+        return nextPosition > sector.Length ? -1 : nextPosition;
     }
 
     private static bool IsPrivateStream2(ReadOnlySpan<byte> sector, int position, byte substreamId)
