@@ -508,11 +508,11 @@ public partial class MainWindow : Window
             double posMs = pos.TotalMilliseconds;
             double nextMs = chapters[currentIndex + 1].Start.TotalMilliseconds;
             double diffMs = nextMs - posMs;
-            var after2 = currentIndex + 2 < chapters.Count
+            var nextButOneStart = currentIndex + 2 < chapters.Count
                 ? $"{chapters[currentIndex + 2].Start.TotalMilliseconds:F3}ms"
                 : "n/a";
             boundaryDetail =
-                $"posMs={posMs:F3} curIdx={currentIndex} nextStart[{currentIndex + 1}]={nextMs:F3}ms diffMs={diffMs:+0.000;-0.000;0.000} next2[{currentIndex + 2}]={after2}";
+                $"posMs={posMs:F3} curIdx={currentIndex} nextStart[{currentIndex + 1}]={nextMs:F3}ms diffMs={diffMs:+0.000;-0.000;0.000} next2[{currentIndex + 2}]={nextButOneStart}";
         }
         else
         {

@@ -7,8 +7,7 @@ using System;
 namespace MpcNe.Playback;
 
 /// <summary>
-/// Thrown by <see cref="AudioPlayback.OpenAsync"/> and
-/// <see cref="VideoPlayback.OpenAsync"/> when FFmpeg can't demux or
+/// Thrown by <see cref="MediaPlayer.OpenAsync(string)"/> when FFmpeg can't demux or
 /// decode a selected source.
 /// </summary>
 public sealed class MediaSourceOpenException : Exception
